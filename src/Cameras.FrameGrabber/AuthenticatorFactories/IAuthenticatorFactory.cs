@@ -1,0 +1,9 @@
+using Authenticators;
+
+namespace AuthenticatorFactories
+{
+	internal interface IAuthenticatorFactory
+	{
+		IWebRequestAuthenticator CreateAuthenticator(string brandName, string modelName);
+	}
+}

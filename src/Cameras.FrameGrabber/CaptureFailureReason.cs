@@ -1,0 +1,18 @@
+namespace Cameras.FrameGrabber
+{
+	public enum CaptureFailureReason
+	{
+		None,
+		ConnectionFailed,
+		NetworkFailed,
+		PreviewNotAvailable,
+		CameraNotFound,
+		AccessDenied,
+		ProxyAuthenticationNeeded,
+		RequestAbortedByUser,
+		ContentTypeError,
+		CameraUnplugged,
+		UsbPortError,
+		CameraInUse
+	}
+}

@@ -1,0 +1,66 @@
+#region
+
+using System.Runtime.CompilerServices;
+using Cameras.FrameGrabber;
+using Cameras.FrameGrabber.States;
+using FrameGrabberStateCore;
+using StartingStates;
+using StateChangeEvents;
+
+#endregion
+
+namespace GrabbingErrorStates
+{
+    #region
+
+    #endregion
+
+    // /<sumary>
+    //  The class which represents grabbing error state
+    // </sumary> 
+    internal sealed class GrabbingErrorState :
+            FrameGrabberStateBase
+    {
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -constructor- GrabbingErrorState
+        //
+        ///<sumary>
+        // Class constructor
+        ///</sumary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public GrabbingErrorState(IFrameGrabber o)
+        {
+            frameGrabber = o;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -property- state : FrameGrabberState
+        //
+        ///<summary>
+        // Gets state identifier
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        [SpecialName]
+        public override FrameGrabberState GetState()
+        {
+            return FrameGrabberState.GrabbingError;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- StartCapture : void
+        //
+        ///<summary>
+        // Start video capture
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void StartCapture()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new StartingState(frameGrabber)));
+            frameGrabber.StartCapture();
+        }
+    }
+}

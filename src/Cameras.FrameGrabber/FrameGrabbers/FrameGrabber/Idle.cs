@@ -1,0 +1,66 @@
+#region
+
+using System.Runtime.CompilerServices;
+using Cameras.FrameGrabber;
+using Cameras.FrameGrabber.States;
+using FrameGrabberStateCore;
+using StartingStates;
+using StateChangeEvents;
+
+#endregion
+
+namespace IdleStates
+{
+    #region
+
+    #endregion
+
+    // /<sumary>
+    //  The class which represents Idle state
+    // </sumary> 
+    internal sealed class IdleState :
+        FrameGrabberStateBase
+    {
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -constructor- IdleState
+        //
+        ///<sumary>
+        // Class constructor
+        ///</sumary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public IdleState(IFrameGrabber o)
+        {
+            frameGrabber = o;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -property- state : FrameGrabberState
+        //
+        ///<summary>
+        // Gets state identifier
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        [SpecialName]
+        public override FrameGrabberState GetState()
+        {
+            return FrameGrabberState.Idle;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- StartCapture : void
+        //
+        ///<summary>
+        // Start video capture
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void StartCapture()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new StartingState(frameGrabber)));
+            frameGrabber.StartCapture();
+        }
+    }
+}

@@ -1,0 +1,129 @@
+#region
+
+using System.Runtime.CompilerServices;
+using Cameras.FrameGrabber;
+using Cameras.FrameGrabber.States;
+using FrameGrabberStateCore;
+using GrabberChecks;
+using GrabbingErrorStates;
+using StateChangeEvents;
+using StoppedStates;
+using StoppingStates;
+
+#endregion
+
+namespace StartingStates
+{
+    #region
+
+    #endregion
+
+    // /<sumary>
+    //  The class which represents Starting state
+    // </sumary> 
+    internal sealed class StartingState :
+            FrameGrabberStateBase
+    {
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -constructor- StartingState
+        //
+        ///<sumary>
+        // Class constructor
+        ///</sumary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public StartingState(IFrameGrabber o)
+        {
+            frameGrabber = o;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -property- state : FrameGrabberState
+        //
+        ///<summary>
+        // Gets state identifier
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        [SpecialName]
+        public override FrameGrabberState GetState()
+        {
+            return FrameGrabberState.Starting;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- StopCapture : void
+        //
+        ///<summary>
+        // Stop video capture
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void StopCapture()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new StoppingState(frameGrabber)));
+            frameGrabber.StopCapture();
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- HandleFrameGrabbingError : void
+        //
+        ///<summary>
+        // Switch to grabbing error state
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void HandleFrameGrabbingError()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new GrabbingErrorState(frameGrabber)));
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- IsFrameGrabbingEnabled : bool
+        //
+        ///<summary>
+        // Switch to grabbing state
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool IsFrameGrabbingEnabled()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new GrabbingState(frameGrabber)));
+
+            return true;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- IsAudioSampleGrabbingEnabled : bool
+        //
+        ///<summary>
+        // Switch to grabbing state
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool IsAudioSampleGrabbingEnabled()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new GrabbingState(frameGrabber)));
+
+            return true;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- HandleGrabbingStopped : void
+        //
+        ///<summary>
+        // Switch to stopped state
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void HandleGrabbingStopped()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new StoppedState(frameGrabber)));
+        }
+    }
+}

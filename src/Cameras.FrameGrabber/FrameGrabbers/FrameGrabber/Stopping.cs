@@ -1,0 +1,103 @@
+#region
+
+using System.Runtime.CompilerServices;
+using Cameras.FrameGrabber;
+using Cameras.FrameGrabber.States;
+using FrameGrabberStateCore;
+using StateChangeEvents;
+using StoppedStates;
+
+#endregion
+
+namespace StoppingStates
+{
+    #region
+
+    #endregion
+
+    // /<sumary>
+    //  The class which represents Stopping state
+    // </sumary> 
+    internal sealed class StoppingState :
+            FrameGrabberStateBase
+    {
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -constructor- StoppingState
+        //
+        ///<sumary>
+        // Class constructor
+        ///</sumary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public StoppingState(IFrameGrabber o)
+        {
+            frameGrabber = o;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -property- state : FrameGrabberState
+        //
+        ///<summary>
+        // Gets state identifier
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        [SpecialName]
+        public override FrameGrabberState GetState()
+        {
+            return FrameGrabberState.Stopping;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- HandleGrabbingStopped : void
+        //
+        ///<summary>
+        // Switch to stopped state
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void HandleGrabbingStopped()
+        {
+            RaiseStateTransition(
+                new StateChangedEventArgs2(new StoppedState(frameGrabber)));
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- StopCapture : void
+        //
+        ///<summary>
+        // Stop video capture
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override void StopCapture()
+        {
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- IsFrameGrabbingEnabled : bool
+        //
+        ///<summary>
+        // Frame grabbing is not enabled while stopping
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool IsFrameGrabbingEnabled()
+        {
+            return false;
+        }
+
+        ///////////////////////////////////////////////////////////////////////
+        //
+        // -method- IsAudioSampleGrabbingEnabled : bool
+        //
+        ///<summary>
+        // Audio sample grabbing is not enabled while stopping
+        ///</summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public override bool IsAudioSampleGrabbingEnabled()
+        {
+            return false;
+        }
+    }
+}

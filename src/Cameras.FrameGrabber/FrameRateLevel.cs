@@ -1,0 +1,10 @@
+namespace Cameras.FrameGrabber
+{
+	public enum FrameRateLevel
+	{
+		None,
+		Live,
+		Medium,
+		Low
+	}
+}

@@ -1,0 +1,9 @@
+using Cameras.Settings;
+
+namespace Cameras.FrameGrabber
+{
+	public interface ICgiParamsReader
+	{
+		string GetParams(IIPCameraCaptureSettings captureSettings);
+	}
+}

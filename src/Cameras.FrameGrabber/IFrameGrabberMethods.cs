@@ -1,0 +1,9 @@
+namespace Cameras.FrameGrabber
+{
+	public interface IFrameGrabberMethods
+	{
+		void StartCapture();
+
+		void StopCapture();
+	}
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Cameras.FrameGrabber
+{
+	public interface IImageUrlPrioritizer
+	{
+		IEnumerable<ImageCommand> Prioritize(IEnumerable<ImageCommand> imageUrls);
+	}
+}

@@ -1,0 +1,7 @@
+namespace Cameras.FrameGrabber
+{
+	public interface IImageUrlRetrieverFactory
+	{
+		IImageUrlSource CreateImageUrlRetriever(string modelName, string cgiParameter);
+	}
+}

@@ -1,0 +1,9 @@
+using System.Net;
+
+namespace Cameras.FrameGrabber
+{
+	public interface IWebExceptionExaminer
+	{
+		FailureDetails GetFailureDetails(WebException exception);
+	}
+}

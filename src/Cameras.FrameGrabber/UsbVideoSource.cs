@@ -1,0 +1,164 @@
+using System;
+using System.Runtime.CompilerServices;
+using Cameras.FrameGrabber;
+using System.Runtime.InteropServices;
+using Cameras.Settings;
+using UsbCameraCapture2;
+
+namespace UsbCameraCapture
+{
+    /// <summary>
+    ///     Represents the video source capable of grabbing video from usb cameras.
+    /// </summary>
+    internal sealed class UsbVideoSource : IVideoSource, IDisposable
+    {
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public UsbVideoSource(IUsbCameraCaptureSettings settings)
+        {
+            capture = new DirectShowCapture(settings);
+            capture.AddNewFrameGrabbed(OnCaptureNewFrameGrabbed);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnCaptureNewFrameGrabbed(object o, NewFrameGrabbedEventArgs e)
+        {
+            OnNewFrameGrabbed(e);
+        }
+
+        /// <summary>
+        ///     Raises the NewFrameGrabbed event.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnNewFrameGrabbed(NewFrameGrabbedEventArgs e)
+        {
+            EventHandler<NewFrameGrabbedEventArgs> handler = NewFrameGrabbed;
+
+            if (handler != null)
+            {
+                handler(this, e);
+            }
+        }
+
+        /// <summary>
+        /// Runs the Usb camera to start reading the video frames.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Start()
+        {
+            IsRunning = true;
+
+            try
+            {
+                capture.Start();
+            }
+            catch (COMException exception)
+            {
+                IsRunning = false;
+
+                FailureDetails failureDetails = CaptureFailures.FailureMapper.MapErrorCode(exception.ErrorCode);
+                OnFrameGrabbingError(failureDetails);
+            }
+            catch (Cameras.Exceptions.CameraException typeException)
+            {
+                IsRunning = false;
+
+                OnFrameGrabbingError(new FailureDetails(CaptureFailureReason.ContentTypeError, typeException.Message));
+            }
+        }
+
+        /// <summary>
+        /// Raises the FrameGrabbingError event.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnFrameGrabbingError(FailureDetails failureDetails)
+        {
+            var frameGrabbingErrorEventArgs = new FrameGrabbingErrorEventArgs(failureDetails.Reason,
+                        failureDetails.Description
+                );
+
+            EventHandler<FrameGrabbingErrorEventArgs> handler = FrameGrabbingError;
+
+            if (handler != null)
+            {
+                handler(this, frameGrabbingErrorEventArgs);
+            }
+        }
+
+        /// <summary>
+        /// Stops the Usb Camera from working.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Stop()
+        {
+            IsRunning = false;
+            capture.Stop();
+
+            OnGrabbingStopped();
+        }
+
+        /// <summary>
+        /// Raises the GrabbingStopped event.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private void OnGrabbingStopped()
+        {
+            EventHandler handler = GrabbingStopped;
+
+            if (handler != null)
+            {
+                handler(this, System.EventArgs.Empty);
+            }
+        }
+
+        /// <summary>
+        /// Releases allocated resources.
+        /// </summary>
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        public void Dispose()
+        {
+            capture.RemoveNewFrameGrabbed(OnCaptureNewFrameGrabbed);
+        }
+        
+        private readonly DirectShowCapture capture;
+        
+        /// <summary>
+        /// New frame handler.
+        /// </summary>
+        public event EventHandler<NewFrameGrabbedEventArgs> NewFrameGrabbed;
+
+        /// <summary>
+        /// New audio sample handler.
+        /// </summary>
+        public event EventHandler<NewAudioSampleGrabbedEventArgs> NewAudioSampleArrived;
+
+        /// <summary>
+        /// Frame Grabbing error event.
+        /// </summary>
+        public event EventHandler<FrameGrabbingErrorEventArgs> FrameGrabbingError;
+
+        /// <summary>
+        /// Grabbing stopped event.
+        /// </summary>
+        public event EventHandler GrabbingStopped;
+
+        /// <summary>
+        /// Gets whether the capture is running.
+        /// </summary>
+        public bool IsRunning { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+
+        /// <summary>
+        /// Returns the current Frame rate.
+        /// </summary>
+        public double CurrentFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.GetCurrentFrameRate(); } }
+
+        /// <summary>
+        /// Gets the Audio Format
+        /// </summary>
+        public AudioFormat AudioFormat { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+
+        /// <summary>
+        /// Gets or sets Preferred Frame Rate
+        /// </summary>
+        public FrameRateLevel PreferredFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.GetFrameRate(); } [MethodImpl(MethodImplOptions.NoInlining)] set { capture.SetFrameRate(value); } }
+    }
+}
