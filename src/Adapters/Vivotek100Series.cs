@@ -42,7 +42,7 @@ namespace Cameras.FrameGrabber
                 ExtractStreamInfo(i);
             }
 
-            for (int i = 0; i < 5; i++)
+            for (int i = 0; i < visualizer.Count; i++)
             {
                 ExtractStreamSpecificInfo(i);
             }

@@ -16,7 +16,7 @@ namespace UsbCameraCapture
         public UsbVideoSource(IUsbCameraCaptureSettings settings)
         {
             capture = new DirectShowCapture(settings);
-            capture.AddNewFrameGrabbed(OnCaptureNewFrameGrabbed);
+            capture.NewFrameGrabbed += OnCaptureNewFrameGrabbed;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -55,7 +55,7 @@ namespace UsbCameraCapture
             {
                 IsRunning = false;
 
-                FailureDetails failureDetails = CaptureFailures.FailureMapper.MapErrorCode(exception.ErrorCode);
+                FailureDetails failureDetails = CaptureFailures.FailureMapper.CreateForRuntimeError(exception.ErrorCode);
                 OnFrameGrabbingError(failureDetails);
             }
             catch (Cameras.Exceptions.CameraException typeException)
@@ -116,7 +116,7 @@ namespace UsbCameraCapture
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
-            capture.RemoveNewFrameGrabbed(OnCaptureNewFrameGrabbed);
+            capture.NewFrameGrabbed -= OnCaptureNewFrameGrabbed;
         }
         
         private readonly DirectShowCapture capture;
@@ -149,7 +149,7 @@ namespace UsbCameraCapture
         /// <summary>
         /// Returns the current Frame rate.
         /// </summary>
-        public double CurrentFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.GetCurrentFrameRate(); } }
+        public double CurrentFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.FrameRateAchieved; } }
 
         /// <summary>
         /// Gets the Audio Format
@@ -159,6 +159,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Gets or sets Preferred Frame Rate
         /// </summary>
-        public FrameRateLevel PreferredFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.GetFrameRate(); } [MethodImpl(MethodImplOptions.NoInlining)] set { capture.SetFrameRate(value); } }
+        public FrameRateLevel PreferredFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.FrameRate; } [MethodImpl(MethodImplOptions.NoInlining)] set { capture.FrameRate = value; } }
     }
 }

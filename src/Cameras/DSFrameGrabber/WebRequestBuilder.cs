@@ -1,5 +1,5 @@
 using System.Net;
-using knG4g7hVKfoVweDfew;
+using Authenticators;
 using Odxc0hTqu2NZTgsXJG;
 
 namespace WebRequestFactory

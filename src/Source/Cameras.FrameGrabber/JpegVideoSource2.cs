@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Net;
 using System.Threading;
-using Cameras.Settings.FailureProofing;
 
 namespace Cameras.FrameGrabber
 {

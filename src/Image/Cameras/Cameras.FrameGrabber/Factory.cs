@@ -4,12 +4,12 @@ namespace Cameras.FrameGrabber
 	using CameraCaptureBridge;
 	using Cameras.Settings;
 	using ntSCmOy2ES29kXRZa0;
-	using T6upT6qoJ76dKjfJH8;
+	using StatefulFrameGrabbers;
 
 	/// <summary>
 	/// The factory.
 	/// </summary>
-	public sealed class Factory : IFactory
+	public sealed class Factory : IFrameGrabberFactory
 	{
 		/// <summary>
 		/// The instance is lazy-initialized.

@@ -156,7 +156,7 @@ namespace MjpegFrameGrabbing
                 if (!IsMultipartContentType(contentType))
                 {
                     IsRunning = false;
-                    OnFrameGrabbingError(CaptureFailureReason.ContentTypeError, Resources.ContentTypeErrorMessage);
+                    OnFrameGrabbingError(CaptureFailureReason.ContentTypeError, Resources.ContentTypeErrorMessage());
                     return;
                 }
 
@@ -180,7 +180,7 @@ namespace MjpegFrameGrabbing
             {
                 if (NetworkInterface.GetIsNetworkAvailable() == false)
                 {
-                    OnFrameGrabbingError(CaptureFailureReason.NetworkFailed, Resources.NetworkFailedErrorMessage);
+                    OnFrameGrabbingError(CaptureFailureReason.NetworkFailed, Resources.NetworkFailedMessage());
                     return;
                 }
                 ReportPreviewNotAvailable();
@@ -245,7 +245,7 @@ namespace MjpegFrameGrabbing
             if (index == -1)
             {
                 IsRunning = false;
-                OnFrameGrabbingError(CaptureFailureReason.ContentTypeError, Resources.ContentTypeErrorMessage);
+                OnFrameGrabbingError(CaptureFailureReason.ContentTypeError, Resources.ContentTypeErrorMessage());
             }
             index = aString.IndexOf("=", index + 8, StringComparison.OrdinalIgnoreCase);
             return index + 1;

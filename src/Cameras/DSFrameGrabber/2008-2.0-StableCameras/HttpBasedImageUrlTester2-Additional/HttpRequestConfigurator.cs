@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using Cameras.FrameGrabber.Properties;
-using knG4g7hVKfoVweDfew;
+using Authenticators;
 
 namespace HttpRequestConfiguration
 {

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Net;
+using Authenticators;
 using Cameras.FrameGrabber.Properties;
 
 namespace CameraRequestAuth

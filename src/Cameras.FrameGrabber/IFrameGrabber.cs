@@ -1,0 +1,8 @@
+using System;
+
+namespace Cameras.FrameGrabber
+{
+	public interface IFrameGrabber : IFrameGrabberEvents, IFrameGrabberMethods, IFrameGrabberProperties, IDisposable
+	{
+	}
+}
