@@ -1,5 +1,3 @@
-using System.Globalization;
-
 namespace Cameras.Settings
 {
 	/// <summary>
@@ -8,20 +6,13 @@ namespace Cameras.Settings
 	internal static class ReaderHelper
 	{
 		/// <summary>
-		/// The number of the default camera: the first camera of a video server.
-		/// </summary>
-		private const int DefaultCameraNumber = 1;
-
-		/// <summary>
 		/// Tells whether a camera number names the default camera, the first camera of a video server ("1").
 		/// </summary>
 		/// <param name="cameraNumber">The camera number.</param>
 		/// <returns>true for the default camera; otherwise, false.</returns>
 		public static bool IsDefaultCamera(string cameraNumber)
 		{
-			int number;
-			return int.TryParse(cameraNumber, NumberStyles.Integer, CultureInfo.InvariantCulture, out number)
-				&& number == DefaultCameraNumber;
+			return cameraNumber == "1";
 		}
 	}
 }

@@ -39,12 +39,8 @@ namespace Cameras.Settings
 		/// <returns>The reader.</returns>
 		public ICameraModelReader CreateIPCameraModelReader(string camerasFile, string settingsFolder)
 		{
-			if (string.IsNullOrEmpty(camerasFile))
-			{
-				throw new ArgumentNullException("camerasFile");
-			}
 			// Path.Combine keeps camerasFile as it is when it is a full path
-			return new CameraModelReaderUsingXml(settingsFolder ?? string.Empty, camerasFile);
+			return new CameraModelReaderUsingXml(settingsFolder, camerasFile);
 		}
 	}
 }

@@ -164,52 +164,18 @@ namespace Cameras.Settings.IPCameraModels
 		}
 
 		/// <summary>
-		/// Returns the brand and the name of the model.
+		/// Adds a URL of the model.
 		/// </summary>
-		/// <returns>The brand and the name of the model.</returns>
-		public override string ToString()
-		{
-			return this.BrandName + " " + this.ModelName;
-		}
-
-		/// <summary>
-		/// Adds a default URL.
-		/// </summary>
-		/// <param name="format">Its format.</param>
+		/// <param name="kind">The element of the model file holding it: Url, CameraNumberUrl, ResolutionUrl or CameraNumberAndResolutionUrl.</param>
+		/// <param name="format">The video format of the URL.</param>
 		/// <param name="url">The URL.</param>
-		internal void AddDefaultUrl(VideoFormats format, string url)
+		internal void AddUrl(string kind, VideoFormats format, string url)
 		{
-			this.defaultUrls.Add(new KeyValuePair<VideoFormats, string>(format, url));
-		}
-
-		/// <summary>
-		/// Adds a URL holding {CAMERA}.
-		/// </summary>
-		/// <param name="format">Its format.</param>
-		/// <param name="url">The URL.</param>
-		internal void AddCameraNumberUrl(VideoFormats format, string url)
-		{
-			this.cameraNumberUrls.Add(new KeyValuePair<VideoFormats, string>(format, url));
-		}
-
-		/// <summary>
-		/// Adds a URL holding {RESOLUTION}.
-		/// </summary>
-		/// <param name="format">Its format.</param>
-		/// <param name="url">The URL.</param>
-		internal void AddResolutionUrl(VideoFormats format, string url)
-		{
-			this.resolutionUrls.Add(new KeyValuePair<VideoFormats, string>(format, url));
-		}
-
-		/// <summary>
-		/// Adds a URL holding {CAMERA} and {RESOLUTION}.
-		/// </summary>
-		/// <param name="format">Its format.</param>
-		/// <param name="url">The URL.</param>
-		internal void AddCameraNumberAndResolutionUrl(VideoFormats format, string url)
-		{
-			this.cameraNumberAndResolutionUrls.Add(new KeyValuePair<VideoFormats, string>(format, url));
+			var urls = kind == "CameraNumberUrl" ? this.cameraNumberUrls
+				: kind == "ResolutionUrl" ? this.resolutionUrls
+				: kind == "CameraNumberAndResolutionUrl" ? this.cameraNumberAndResolutionUrls
+				: this.defaultUrls;
+			urls.Add(new KeyValuePair<VideoFormats, string>(format, url));
 		}
 
 		/// <summary>
