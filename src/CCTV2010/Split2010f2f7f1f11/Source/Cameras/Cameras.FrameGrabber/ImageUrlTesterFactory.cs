@@ -65,9 +65,10 @@ internal class HttpJpegFrameGrabber : IJpegFrameGrabber, IDisposable
 		
 		public Image Grab() {
 			_request = CreateHttpWebRequest();      
-			WebResponse response = _request.GetResponse();       
+			using (WebResponse response = _request.GetResponse()) {
 			Stream stream = response.GetResponseStream();
 			return LoadImage(stream);
+			}
 		}
 	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
 		
