@@ -40,7 +40,7 @@ namespace Onvif
 			this.credentials = credentials ?? new Credentials();
 		}
 
-		/// <summary>Gets why the last request failed; <see cref="ErrorType.None"/> after a success.</summary>
+		/// <summary>Gets <see cref="ErrorType.NotAuthorized"/> when the camera refused the credentials of the last request; otherwise <see cref="ErrorType.None"/>.</summary>
 		public ErrorType LastError { get; private set; }
 
 		/// <summary>Asks the device service for its capabilities and remembers the media service address.</summary>
@@ -50,17 +50,12 @@ namespace Onvif
 			XmlNamespaceManager ns;
 			var answer = Call(deviceServiceUrl, DeviceNs + "/GetCapabilities", "<tds:GetCapabilities><tds:Category>Media</tds:Category></tds:GetCapabilities>", false, out ns);
 			var address = answer?.SelectSingleNode("tds:Capabilities/tt:Media/tt:XAddr", ns)?.InnerText.Trim();
-			if (answer != null && string.IsNullOrEmpty(address))
-			{
-				LastError = ErrorType.InvalidResponse;
-			}
-
 			mediaServiceUrl = string.IsNullOrEmpty(address) ? null : address;
 			return mediaServiceUrl != null;
 		}
 
 		/// <summary>Gets the stream URI of the camera's first media profile (RTP-Unicast over HTTP).</summary>
-		/// <returns>The URI, or null with <see cref="LastError"/> set (<see cref="ErrorType.NotAuthorized"/> when the credentials were refused).</returns>
+		/// <returns>The URI, or null (<see cref="LastError"/> tells whether the credentials were refused).</returns>
 		public string GetImageUrl()
 		{
 			if (mediaServiceUrl == null && !Connect())
@@ -71,9 +66,8 @@ namespace Onvif
 			XmlNamespaceManager ns;
 			var profiles = Call(mediaServiceUrl, MediaNs + "/GetProfiles", "<trt:GetProfiles />", true, out ns);
 			var profile = profiles?.SelectSingleNode("trt:Profiles", ns) as XmlElement;
-			if (profiles == null || profile == null)
+			if (profile == null)
 			{
-				LastError = profiles == null ? LastError : ErrorType.InvalidResponse;
 				return null;
 			}
 
@@ -85,18 +79,12 @@ namespace Onvif
 				true,
 				out ns);
 			var uri = answer?.SelectSingleNode("trt:MediaUri/tt:Uri", ns)?.InnerText.Trim();
-			if (answer != null && string.IsNullOrEmpty(uri))
-			{
-				LastError = ErrorType.InvalidResponse;
-				return null;
-			}
-
 			return string.IsNullOrEmpty(uri) ? null : uri;
 		}
 
 		/// <summary>Sets the resolution of the camera's first video encoder configuration.</summary>
 		/// <param name="resolution">The new width and height.</param>
-		/// <returns>true when the camera accepted the configuration; otherwise false with <see cref="LastError"/> set.</returns>
+		/// <returns>true when the camera accepted the configuration; otherwise false.</returns>
 		public bool SetVideoResolution(Size resolution)
 		{
 			if (mediaServiceUrl == null && !Connect())
@@ -111,7 +99,6 @@ namespace Onvif
 			var height = configuration?.SelectSingleNode("tt:Resolution/tt:Height", ns);
 			if (width == null || height == null)
 			{
-				LastError = answer == null ? LastError : ErrorType.InvalidResponse;
 				return false;
 			}
 
@@ -142,7 +129,7 @@ namespace Onvif
 			mediaServiceUrl = null;
 		}
 
-		/// <summary>Posts one SOAP 1.2 request and gives the answer's operation element, or null with <see cref="LastError"/> set.</summary>
+		/// <summary>Posts one SOAP 1.2 request and gives the answer's operation element, or null (<see cref="LastError"/> set when the credentials were refused).</summary>
 		/// <param name="url">The service address.</param>
 		/// <param name="action">The SOAP action.</param>
 		/// <param name="body">The operation element of the request.</param>
@@ -151,6 +138,7 @@ namespace Onvif
 		private XmlElement Call(string url, string action, string body, bool secured, out XmlNamespaceManager ns)
 		{
 			ns = null;
+			LastError = ErrorType.None;
 			string envelope = "<?xml version=\"1.0\" encoding=\"utf-8\"?><s:Envelope xmlns:s=\"" + SoapNs + "\" xmlns:tds=\"" + DeviceNs
 				+ "\" xmlns:trt=\"" + MediaNs + "\" xmlns:tt=\"" + SchemaNs + "\">"
 				+ (secured && !string.IsNullOrEmpty(credentials.UserName) ? SecurityHeader() : "")
@@ -179,7 +167,6 @@ namespace Onvif
 			}
 			catch (Exception e) when (e is WebException || e is IOException || e is UriFormatException || e is NotSupportedException)
 			{
-				LastError = ErrorType.ConnectionFailed;
 				return null;
 			}
 
@@ -201,7 +188,6 @@ namespace Onvif
 				}
 				catch (Exception e) when (e is XmlException || e is IOException || e is WebException)
 				{
-					LastError = ErrorType.InvalidResponse;
 					return null;
 				}
 			}
@@ -217,17 +203,15 @@ namespace Onvif
 			{
 				bool notAuthorized = fault.SelectNodes("s:Code//s:Subcode/s:Value", ns).Cast<XmlNode>()
 					.Any(value => value.InnerText.Trim().Split(':').Last() == "NotAuthorized");
-				LastError = notAuthorized ? ErrorType.NotAuthorized : ErrorType.InvalidResponse;
+				LastError = notAuthorized ? ErrorType.NotAuthorized : ErrorType.None;
 				return null;
 			}
 
 			if (answer == null || (int)response.StatusCode >= 300)
 			{
-				LastError = ErrorType.InvalidResponse;
 				return null;
 			}
 
-			LastError = ErrorType.None;
 			return answer;
 		}
 
