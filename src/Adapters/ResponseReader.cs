@@ -1,11 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Cameras.FrameGrabber
 {
     /// <summary>
     /// Reads the streams a device reports in its response; a chain of readers,
-    /// each handing a response it cannot read to its successor.
+    /// each handing a response it cannot read (it fails on it or finds no stream URL in it) to its successor.
     /// </summary>
     public abstract class ResponseReader : IDisposable
     {
@@ -34,12 +35,17 @@ namespace Cameras.FrameGrabber
         {
             try
             {
-                return ReadResponse(response);
+                var streams = ReadResponse(response);
+                if (streams.Any(stream => !string.IsNullOrEmpty(stream.ImageUrl)))
+                {
+                    return streams;
+                }
             }
             catch (Exception e) when (e is ArgumentException || e is KeyNotFoundException)
             {
-                return successor == null ? null : successor.ReadResponse(brand, model, response);
             }
+
+            return successor == null ? null : successor.ReadResponse(brand, model, response);
         }
 
         /// <summary>

@@ -43,7 +43,10 @@ namespace Cameras.FrameGrabber
                             break;
                         }
                     }
-                    resultList.Add(command);
+                    if (resultList.All(existingCommand => existingCommand.Command != command.Command))
+                    {
+                        resultList.Add(command);
+                    }
                 }
             }
 
