@@ -10,30 +10,20 @@ namespace Cameras.FrameGrabber.Tests
 	/// </summary>
 	public class HttpGrabbingTests
 	{
-		[Fact]
-		public void MjpegCameraGivesFramesOfItsSizeThenStops()
+		/// <summary>An MJPEG stream, and JPEG snapshots polled by IpCameraFrameGrabber.</summary>
+		[Theory]
+		[InlineData("MjpegCamera")]
+		[InlineData("JpegCamera")]
+		public void CameraGivesFramesOfItsSizeThenStops(string model)
 		{
 			using (Support.StartCamera(out int port))
 			{
-				Grab grab = Support.Grab(Factory.Instance.CreateFrameGrabber(Support.Settings("Generic", "MjpegCamera", port)), 3);
+				Grab grab = Support.Grab(Factory.Instance.CreateFrameGrabber(Support.Settings("Generic", model, port)), 3);
 
 				Assert.Null(grab.Error);
 				Assert.Equal(3, grab.Frames.Count);
 				Assert.All(grab.Frames, frame => Assert.Equal(new Size(320, 240), frame.Size));
 				Assert.True(grab.Stopped);
-			}
-		}
-
-		[Fact]
-		public void JpegCameraGivesPolledFramesOfItsSize()
-		{
-			using (Support.StartCamera(out int port))
-			{
-				Grab grab = Support.Grab(Factory.Instance.CreateFrameGrabber(Support.Settings("Generic", "JpegCamera", port)), 2);
-
-				Assert.Null(grab.Error);
-				Assert.Equal(2, grab.Frames.Count);
-				Assert.All(grab.Frames, frame => Assert.Equal(new Size(320, 240), frame.Size));
 			}
 		}
 

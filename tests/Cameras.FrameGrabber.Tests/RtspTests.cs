@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Cameras.FrameGrabber.Tests
@@ -45,19 +45,11 @@ namespace Cameras.FrameGrabber.Tests
 
 			public Server()
 			{
-				var ready = new ManualResetEvent(false);
 				string script = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "rtsp-camera.py");
 				process = new Process { StartInfo = new ProcessStartInfo("/usr/bin/python3", $"\"{script}\" {port} {Support.User} {Support.Password}") { UseShellExecute = false, RedirectStandardOutput = true } };
-				process.OutputDataReceived += (sender, e) =>
-				{
-					if (e.Data != null && e.Data.Contains("/live"))
-					{
-						ready.Set();
-					}
-				};
 				process.Start();
-				process.BeginOutputReadLine();
-				if (!ready.WaitOne(10000))
+				Task<string> ready = Task.Run(() => process.StandardOutput.ReadLine());
+				if (!ready.Wait(10000) || ready.Result == null || !ready.Result.Contains("/live"))
 				{
 					Dispose();
 					throw new InvalidOperationException("The RTSP stand-in camera did not start.");
@@ -79,6 +71,7 @@ namespace Cameras.FrameGrabber.Tests
 					process.Kill();
 				}
 				process.WaitForExit();
+				process.StandardOutput.Dispose();
 				process.Dispose();
 			}
 		}

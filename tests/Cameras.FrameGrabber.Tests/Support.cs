@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Net;
+using System.Net.NetworkInformation;
 using System.Net.Sockets;
 using System.Threading;
 using Cameras.Settings;
@@ -16,6 +17,15 @@ namespace Cameras.FrameGrabber.Tests
 	{
 		internal const string User = "admin";
 		internal const string Password = "secret";
+
+		/// <summary>
+		/// Mono closes its netlink socket when the last NetworkAvailabilityChanged handler goes (RtspVideoSource removes its own),
+		/// racing its pending receive into a NullReferenceException that ends the process; one handler kept for the run avoids that.
+		/// </summary>
+		static Support()
+		{
+			NetworkChange.NetworkAvailabilityChanged += (sender, e) => { };
+		}
 
 		/// <summary>A TCP port of 127.0.0.1 that nothing listens on.</summary>
 		internal static int FreePort()
@@ -50,42 +60,17 @@ namespace Cameras.FrameGrabber.Tests
 			};
 		}
 
-		/// <summary>
-		/// Starts the grabber at the Live level and waits, within the timeout, for the given number of frames
-		/// or an error; then stops it and waits for GrabbingStopped.
-		/// </summary>
+		/// <summary>Starts the grabber at the Live level and runs a <see cref="Tests.Grab"/> on it; then disposes it.</summary>
 		internal static Grab Grab(IFrameGrabber grabber, int frames, int timeoutMilliseconds = 30000)
 		{
-			var result = new Grab();
-			var done = new ManualResetEvent(false);
-			var stopped = new ManualResetEvent(false);
+			var grab = new Grab(frames);
 			grabber.PreferredFrameRateLevel = FrameRateLevel.Live;
-			grabber.NewFrameGrabbed += (sender, e) =>
-			{
-				lock (result)
-				{
-					if (result.Frames.Count < frames)
-					{
-						result.Frames.Add(new Bitmap(e.Frame));
-					}
-					if (result.Frames.Count >= frames)
-					{
-						done.Set();
-					}
-				}
-			};
-			grabber.FrameGrabbingError += (sender, e) =>
-			{
-				result.Error = e.FailureReason;
-				done.Set();
-			};
-			grabber.GrabbingStopped += (sender, e) => stopped.Set();
-			grabber.StartCapture();
-			done.WaitOne(timeoutMilliseconds);
-			grabber.StopCapture();
-			result.Stopped = stopped.WaitOne(timeoutMilliseconds);
+			grabber.NewFrameGrabbed += grab.OnFrame;
+			grabber.FrameGrabbingError += grab.OnError;
+			grabber.GrabbingStopped += grab.OnStopped;
+			grab.Run(grabber.StartCapture, grabber.StopCapture, timeoutMilliseconds);
 			grabber.Dispose();
-			return result;
+			return grab;
 		}
 
 		/// <summary>The colour at the centre of a frame.</summary>
@@ -101,11 +86,59 @@ namespace Cameras.FrameGrabber.Tests
 		}
 	}
 
-	/// <summary>What a bounded grab saw.</summary>
+	/// <summary>
+	/// A bounded grab: started, it waits within the timeout for the wanted number of frames or an error
+	/// (what comes before that), then stops and waits for GrabbingStopped.
+	/// </summary>
 	internal sealed class Grab
 	{
 		internal readonly List<Bitmap> Frames = new List<Bitmap>();
 		internal CaptureFailureReason? Error;
 		internal bool Stopped;
+		private readonly int wanted;
+		private readonly ManualResetEvent done = new ManualResetEvent(false);
+		private readonly ManualResetEvent stopped = new ManualResetEvent(false);
+
+		internal Grab(int wanted)
+		{
+			this.wanted = wanted;
+		}
+
+		internal void OnFrame(object sender, NewFrameGrabbedEventArgs e)
+		{
+			lock (Frames)
+			{
+				if (Frames.Count < wanted)
+				{
+					Frames.Add(new Bitmap(e.Frame));
+				}
+				if (Frames.Count >= wanted)
+				{
+					done.Set();
+				}
+			}
+		}
+
+		internal void OnError(object sender, FrameGrabbingErrorEventArgs e)
+		{
+			if (!done.WaitOne(0))
+			{
+				Error = e.FailureReason;
+				done.Set();
+			}
+		}
+
+		internal void OnStopped(object sender, EventArgs e)
+		{
+			stopped.Set();
+		}
+
+		internal void Run(Action start, Action stop, int timeoutMilliseconds)
+		{
+			start();
+			done.WaitOne(timeoutMilliseconds);
+			stop();
+			Stopped = stopped.WaitOne(timeoutMilliseconds);
+		}
 	}
 }

@@ -1,6 +1,5 @@
 using System.Drawing;
 using System.Net;
-using System.Threading;
 using Cameras.JpegHttp;
 using Cameras.Settings;
 using Xunit;
@@ -47,40 +46,15 @@ namespace Cameras.FrameGrabber.Tests
 			}
 		}
 
-		/// <summary>Starts the source at the Live level, waits for the frames or an error (what came before stopping), stops it and waits for GrabbingStopped.</summary>
+		/// <summary>Starts the source at the Live level and runs a <see cref="Tests.Grab"/> on it; then disposes it.</summary>
 		private static Grab Play(IVideoSource source, int frames)
 		{
-			var grab = new Grab();
-			var done = new ManualResetEvent(false);
-			var stopped = new ManualResetEvent(false);
+			var grab = new Grab(frames);
 			source.PreferredFrameRate = FrameRateLevel.Live;
-			source.NewFrameGrabbed += (sender, e) =>
-			{
-				lock (grab)
-				{
-					if (grab.Frames.Count < frames)
-					{
-						grab.Frames.Add(new Bitmap(e.Frame));
-					}
-					if (grab.Frames.Count >= frames)
-					{
-						done.Set();
-					}
-				}
-			};
-			source.FrameGrabbingError += (sender, e) =>
-			{
-				if (!done.WaitOne(0))
-				{
-					grab.Error = e.FailureReason;
-					done.Set();
-				}
-			};
-			source.GrabbingStopped += (sender, e) => stopped.Set();
-			source.Start();
-			done.WaitOne(20000);
-			source.Stop();
-			grab.Stopped = stopped.WaitOne(10000);
+			source.NewFrameGrabbed += grab.OnFrame;
+			source.FrameGrabbingError += grab.OnError;
+			source.GrabbingStopped += grab.OnStopped;
+			grab.Run(source.Start, source.Stop, 20000);
 			source.Dispose();
 			return grab;
 		}

@@ -19,6 +19,7 @@ namespace Grabber {
 		private sealed class Run {
 			public Process Process;
 			public Thread Reader;
+			public Thread ErrorReader;
 			public volatile bool Stopped;
 			public volatile string LastError;
 		}
@@ -75,13 +76,18 @@ namespace Grabber {
 				RedirectStandardOutput = true,
 				RedirectStandardError = true
 			};
-			run.Process.ErrorDataReceived += (sender, e) => {
-				if(!string.IsNullOrWhiteSpace(e.Data)) {
-					run.LastError = e.Data.Trim().Replace(url, options.Url);
-				}
-			};
 			run.Process.Start();
-			run.Process.BeginErrorReadLine();
+			// Both outputs are read on threads of their own and closed by them: no stream is left to a finalizer.
+			run.ErrorReader = new Thread(() => {
+				string line;
+				while((line = run.Process.StandardError.ReadLine())!=null) {
+					if(!string.IsNullOrWhiteSpace(line)) {
+						run.LastError = line.Trim().Replace(url, options.Url);
+					}
+				}
+				run.Process.StandardError.Dispose();
+			}) { IsBackground = true, Name = "RtspGrabber errors" };
+			run.ErrorReader.Start();
 			run.Reader = new Thread(() => Read(run)) { IsBackground = true, Name = "RtspGrabber" };
 			lock(sync) {
 				current = run;
@@ -170,13 +176,15 @@ namespace Grabber {
 					}
 				}
 				if(!run.Stopped) {
-					run.Process.WaitForExit(); // also waits for the last error line
+					run.ErrorReader.Join(); // the last error line
 					if(!run.Stopped) {
 						ConnectionState?.Invoke("RTSP", run.LastError);
 					}
 				}
 			} finally {
 				Kill(run);
+				run.Process.StandardOutput.Dispose();
+				run.ErrorReader.Join();
 				lock(run) {
 					run.Process.WaitForExit();
 					run.Process.Dispose();
