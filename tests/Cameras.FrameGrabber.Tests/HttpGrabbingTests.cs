@@ -10,15 +10,16 @@ namespace Cameras.FrameGrabber.Tests
 	/// </summary>
 	public class HttpGrabbingTests
 	{
-		/// <summary>An MJPEG stream, and JPEG snapshots polled by IpCameraFrameGrabber.</summary>
+		/// <summary>An MJPEG stream, JPEG snapshots polled by IpCameraFrameGrabber, and a Vividix camera, whose requests HttpRequestConfigurator configures.</summary>
 		[Theory]
-		[InlineData("MjpegCamera")]
-		[InlineData("JpegCamera")]
-		public void CameraGivesFramesOfItsSizeThenStops(string model)
+		[InlineData("Generic", "MjpegCamera")]
+		[InlineData("Generic", "JpegCamera")]
+		[InlineData("Vividix", "Vividix")]
+		public void CameraGivesFramesOfItsSizeThenStops(string brand, string model)
 		{
 			using (Support.StartCamera(out int port))
 			{
-				Grab grab = Support.Grab(Factory.Instance.CreateFrameGrabber(Support.Settings("Generic", model, port)), 3);
+				Grab grab = Support.Grab(Factory.Instance.CreateFrameGrabber(Support.Settings(brand, model, port)), 3);
 
 				Assert.Null(grab.Error);
 				Assert.Equal(3, grab.Frames.Count);

@@ -86,12 +86,7 @@ namespace Cameras.FrameGrabber
         private HttpWebRequest getHttpRequest(string ip, int httpPort, string username, string password, string url)
         {
             HttpWebRequest webRequest =
-                WebRequestBuilder.CreateConfiguredRequest(url, m_brandName, m_modelName, username, password,
-                                                       String.Format(
-                                                           CultureInfo.InvariantCulture,
-                                                           "{0}:{1}",
-                                                           ip,
-                                                           httpPort));
+                WebRequestBuilder.CreateConfiguredRequest(url, m_brandName, m_modelName, username, password, ip);
             webRequest.Timeout = (int)RequestTimeout.TotalMilliseconds;
 
             setRequestCredentialInfo(webRequest, username, password);
