@@ -152,7 +152,7 @@ namespace Cameras.FrameGrabber
                 return;
 
             disposed = true;
-            visualizer.Clear();
+            visualizer?.Clear();
         }
 
         /// <summary>

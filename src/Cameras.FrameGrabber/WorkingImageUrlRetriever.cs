@@ -56,6 +56,8 @@ namespace Cameras.FrameGrabber
         public IImageCommand GetWorkingImageUrl(IIPCameraCaptureSettings captureSettings)
         {
             isStopped = false;
+            FailureReason = CaptureFailureReason.None;
+            FailureDescription = null;
 
             if (captureSettings.IsOnvifCamera)
             {
@@ -145,7 +147,7 @@ namespace Cameras.FrameGrabber
         {
             foreach (IImageCommand imageCommand in imageCommands)
             {
-                if (isStopped && IsAccessDenied())
+                if (isStopped || IsAccessDenied())
                 {
                     break;
                 }

@@ -28,16 +28,19 @@ namespace Cameras.FrameGrabber
             if (response == null)
                 return null;
 
-            Stream istream = GetResponseStream(response);
-            if (istream == null)
-                return null;
+            using (response)
+            {
+                Stream istream = GetResponseStream(response);
+                if (istream == null)
+                    return null;
 
-            string data = ReadData(istream);
+                string data = ReadData(istream);
 
-            istream.Dispose();
-            response.Close();
+                istream.Dispose();
+                response.Close();
 
-            return data;
+                return data;
+            }
         }
 
         #endregion

@@ -108,7 +108,8 @@ namespace Cameras.FrameGrabber
         private void RunImageRetrieval(string modelName)
         {
             var currentCaptureSettings = CreateCaptureSettingsWithUpdatedModelName(modelName);
-            // creating appropriate url retriever
+            // releasing the previous model's url retriever, then creating appropriate url retriever
+            StopCurrentImageRetrieval();
             _currentImageUrlSource = DefaultRetrieverFactory.GetInstance().CreateImageUrlRetriever(currentCaptureSettings.ModelName,
                 currentCaptureSettings.Model.StreamInfoRetrievalCmd);
 
@@ -146,7 +147,10 @@ namespace Cameras.FrameGrabber
         /// <param name="captureSettings"></param>
         private void AddOnlyNewCommands(IIPCameraCaptureSettings captureSettings)
         {
-            _imageCommands.AddRange(_currentImageUrlSource.GetImageUrls(captureSettings)
+            var imgCommands = _currentImageUrlSource.GetImageUrls(captureSettings);
+            if (imgCommands == null)
+                return;
+            _imageCommands.AddRange(imgCommands
                                     .Where(imgcommand => !_imageCommands.Exists(
                                         existingCommand => DoCommandsMatch(captureSettings.ModelName, imgcommand, existingCommand))));
         }

@@ -45,6 +45,7 @@ namespace Cameras.FrameGrabber
                     }
                     if (resultList.All(existingCommand => existingCommand.Command != command.Command))
                     {
+                        command.SupportingModels.Add(modelName);
                         resultList.Add(command);
                     }
                 }
@@ -55,8 +56,10 @@ namespace Cameras.FrameGrabber
 
         private IEnumerable<IImageCommand> GetImageUrlsForModelName(IIPCameraCaptureSettings captureSettings)
         {
-            IImageUrlSource imageUrlSource = CreateImageUrlSource(captureSettings);
-            return imageUrlSource.GetImageUrls(captureSettings);
+            using (IImageUrlSource imageUrlSource = CreateImageUrlSource(captureSettings))
+            {
+                return imageUrlSource.GetImageUrls(captureSettings).ToList();
+            }
         }
 
         private static IEnumerable<IImageCommand> SortCommands(List<IImageCommand> commands)

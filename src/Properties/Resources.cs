@@ -143,9 +143,9 @@ namespace Cameras.FrameGrabber.Properties
 
 		#region Requests
 
-		internal static string Cookie_Name { get { return "/"; } }
+		internal static string Cookie_Name { get { return "viewer"; } }
 
-		internal static string Cookie_Path { get { return "viewer"; } }
+		internal static string Cookie_Path { get { return "/"; } }
 
 		internal static string Cookie_PathValue { get { return "live"; } }
 

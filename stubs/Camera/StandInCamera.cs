@@ -34,6 +34,9 @@ namespace StandInCamera
 		private int cameraNumber = 1;
 		private Size resolution = new Size(320, 240);
 
+		/// <summary>Raised for each request answered, with the line printed for it: method, path and query, status.</summary>
+		public event Action<string> Served;
+
 		/// <summary>Creates the camera; <see cref="Start"/> opens it.</summary>
 		/// <param name="port">The HTTP port on 127.0.0.1.</param>
 		/// <param name="userName">The user; null or empty for a camera without authentication.</param>
@@ -226,7 +229,7 @@ namespace StandInCamera
 				case "/cgi-bin/params":
 					Reply(request, response, 200, "text/plain", string.Format(
 						CultureInfo.InvariantCulture,
-						"MjpegUrl=127.0.0.1:{0}/video.mjpg\nSnapshotUrl=127.0.0.1:{0}/image.jpg\nRtspUri=127.0.0.1:554/live\n",
+						"MjpegUrl=127.0.0.1:{0}/video.mjpg\nSnapshotUrl=127.0.0.1:{0}/image.jpg?camera=1\nRtspUri=127.0.0.1:554/live\n",
 						port));
 					break;
 				case "/cgi-bin/viewer/getparam.cgi":
@@ -343,7 +346,9 @@ namespace StandInCamera
 		{
 			response.StatusCode = status;
 			response.ContentType = contentType;
-			Console.WriteLine("{0} {1} {2}", request.HttpMethod, request.Url.PathAndQuery, status);
+			string line = string.Format(CultureInfo.InvariantCulture, "{0} {1} {2}", request.HttpMethod, request.Url.PathAndQuery, status);
+			Console.WriteLine(line);
+			Served?.Invoke(line);
 		}
 
 		private void Reply(HttpListenerRequest request, HttpListenerResponse response, int status, string contentType, string text)

@@ -30,5 +30,12 @@ namespace Cameras.FrameGrabber.Tests
 				Assert.Contains(model, urls[0].SupportingModels);
 			}
 		}
+
+		/// <summary>A reader released before it read an answer (retrieval stopped early) releases nothing.</summary>
+		[Fact]
+		public void VivotekReaderDisposedBeforeReading()
+		{
+			new Vivotek100Series().Dispose();
+		}
 	}
 }

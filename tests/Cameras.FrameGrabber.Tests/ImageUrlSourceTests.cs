@@ -28,14 +28,14 @@ namespace Cameras.FrameGrabber.Tests
 
 		/// <summary>
 		/// A model with /cgi-bin/params: the URLs the camera reports and the defaults by priority (only the defaults when the camera
-		/// does not answer); a brand without a model: every model's URLs, each once.
+		/// does not answer); a brand without a model: every model's URLs, each once, naming the models it came from.
 		/// </summary>
 		[Theory]
 		[InlineData("CgiCamera", Support.Password, typeof(CgiImageUrlSource),
-			"rtsp://127.0.0.1:554/live /video.mjpg http://127.0.0.1:{0}/image.jpg http://127.0.0.1:{0}/video.mjpg /image.jpg")]
+			"rtsp://127.0.0.1:554/live /video.mjpg http://127.0.0.1:{0}/image.jpg?camera=1 http://127.0.0.1:{0}/video.mjpg /image.jpg")]
 		[InlineData("CgiCamera", "wrong", typeof(CgiImageUrlSource), "/image.jpg /video.mjpg")]
 		[InlineData(null, Support.Password, typeof(CompositeImageUrlSource2),
-			"/video.mjpg /image.jpg http://127.0.0.1:{0}/image.jpg http://127.0.0.1:{0}/video.mjpg /live rtsp://127.0.0.1:554/live")]
+			"/video.mjpg /image.jpg http://127.0.0.1:{0}/image.jpg?camera=1 http://127.0.0.1:{0}/video.mjpg /live rtsp://127.0.0.1:554/live")]
 		public void CameraReportedAndBrandWideUrls(string model, string password, Type sourceType, string expected)
 		{
 			int port;
@@ -44,7 +44,12 @@ namespace Cameras.FrameGrabber.Tests
 				var settings = Support.Settings("Generic", model, port, password);
 				var source = ImageUrlSourceFactory.Instance.CreateImageUrlSource("Generic", model, settings.Model?.StreamInfoRetrievalCmd);
 				Assert.IsType(sourceType, source);
-				Assert.Equal(string.Format(expected, port).Split(' '), source.GetImageUrls(settings).Select(url => url.Command));
+				var urls = source.GetImageUrls(settings).ToList();
+				Assert.Equal(string.Format(expected, port).Split(' '), urls.Select(url => url.Command));
+				if (model == null)
+				{
+					Assert.All(urls, url => Assert.NotEmpty(url.SupportingModels));
+				}
 			}
 		}
 	}

@@ -29,7 +29,7 @@ namespace Cameras.FrameGrabber.Tests
 				}
 
 				// The headers as sent, the cookie included.
-				Assert.Equal(configured ? Resources.Cookie_Path + "=" + Resources.Cookie_PathValue : null, request.Headers[HttpRequestHeader.Cookie]);
+				Assert.Equal(configured ? Resources.Cookie_Name + "=" + Resources.Cookie_PathValue : null, request.Headers[HttpRequestHeader.Cookie]);
 				Assert.Equal(configured ? Resources.Header_Language : null, request.Headers[HttpRequestHeader.AcceptLanguage]);
 				Assert.Equal(configured ? Resources.UserAgent : null, request.UserAgent);
 			}

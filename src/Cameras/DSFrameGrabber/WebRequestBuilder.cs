@@ -15,9 +15,9 @@ namespace WebRequestFactory
 
             if (brand != null)
             {
-                brand.Password = username;
-                brand.DomainName = password;
-                brand.UserName = hostname;
+                brand.UserName = username;
+                brand.Password = password;
+                brand.DomainName = hostname;
                 return brand.AuthenticateRequest((HttpWebRequest)WebRequest.Create(imagepath));
             }
 

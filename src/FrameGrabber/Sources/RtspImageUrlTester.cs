@@ -79,7 +79,10 @@ namespace Cameras.Rtsp {
 		/// </summary>
 		private void Initialize() {
 			isUrlWorking = false;
-			requestCompleted = new AutoResetEvent(false);
+			if(requestCompleted==null) {
+				requestCompleted = new AutoResetEvent(false);
+			}
+			requestCompleted.Reset();
 			grabber = new RtspGrabber();
 			grabber.ConnectionState += HandleConnectionState;
 		}
@@ -159,7 +162,7 @@ namespace Cameras.Rtsp {
 		/// Stop retrieving camera images
 		/// </summary>
 		public void Stop() {
-			requestCompleted.Set();
+			requestCompleted?.Set();
 		}
 		/// <summary>
 		/// Finalizes an instance of the <see cref="RtspImageUrlTester"/> class.

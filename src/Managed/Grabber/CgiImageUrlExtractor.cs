@@ -58,11 +58,11 @@ namespace Cameras.FrameGrabber
                 string line;
                 while ((line = reader.ReadLine()) != null)
                 {
-                    var keyValuePair = line.Split('=');
+                    var keyValuePair = line.Split(new[] { '=' }, 2);
                     if (keyValuePair.Count() == 2)
                     {
-                        cameraInfoDictionary.Add(keyValuePair[0],
-                            keyValuePair[1].Replace(Environment.NewLine, ""));
+                        cameraInfoDictionary[keyValuePair[0]] =
+                            keyValuePair[1].Replace(Environment.NewLine, "");
                     }
                 }
             }

@@ -208,12 +208,17 @@ namespace IpCameraUrls
 				return;
 			}
 
-			if (!this.ReceiveResponse(this.webResponse))
+			try
 			{
-				return;
+				if (!this.ReceiveResponse(this.webResponse))
+				{
+					return;
+				}
 			}
-
-			this.CloseWebResponse();
+			finally
+			{
+				this.CloseWebResponse();
+			}
 		}
 
 		/// <summary>
@@ -235,7 +240,11 @@ namespace IpCameraUrls
 			}
 			catch (Exception)
 			{
-				this.PopulateWithDefaultValues();
+				if (!this.stopThreadSignal)
+				{
+					this.PopulateWithDefaultValues();
+				}
+
 				return true;
 			}
 
@@ -293,9 +302,9 @@ namespace IpCameraUrls
 				throw;
 			}
 
-			this.CreateResponseReader();
+			ResponseReader reader = this.CreateResponseReader();
 
-			this.streamInfos = this.responseReader.ReadResponse(this.ipCameraSettings.BrandName, this.ipCameraSettings.ModelName, this.response);
+			this.streamInfos = reader.ReadResponse(this.ipCameraSettings.BrandName, this.ipCameraSettings.ModelName, this.response);
 
 			if (this.streamInfos == null)
 			{
@@ -377,10 +386,14 @@ namespace IpCameraUrls
 		/// <summary>
 		/// This method decides the type of response reader
 		/// </summary>
-		private void CreateResponseReader()
+		/// <returns>The new response reader</returns>
+		private ResponseReader CreateResponseReader()
 		{
-			this.responseReader = new Vivotek100Series();
-			this.responseReader.SetSuccessor(null);
+			this.DisposeResponseReader();
+			ResponseReader reader = new Vivotek100Series();
+			reader.SetSuccessor(null);
+			this.responseReader = reader;
+			return reader;
 		}
 
 		/// <summary>

@@ -34,10 +34,10 @@ namespace HttpRequestConfiguration
         private CookieContainer createCookieContainer()
         {
             var cookieContainer = new CookieContainer(1);
-            cookieContainer.Add(new Cookie(Resources.Cookie_Path,
+            cookieContainer.Add(new Cookie(Resources.Cookie_Name,
                                            Resources.Cookie_PathValue,
-                                           Resources.Cookie_Name,
-                                           UserName));
+                                           Resources.Cookie_Path,
+                                           DomainName));
             return cookieContainer;
         }
 
