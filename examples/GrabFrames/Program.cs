@@ -19,8 +19,10 @@ namespace GrabFrames
 		/// <param name="args">See the usage above; the optional arguments may come in any order.</param>
 		public static int Main(string[] args)
 		{
-			int frames;
-			if (args.Length < 9 || !int.TryParse(args[7], out frames) || frames < 1)
+			int frames, httpPort, rtspPort;
+			if (args.Length < 9 || !int.TryParse(args[7], out frames) || frames < 1
+				|| !int.TryParse(args[3], NumberStyles.None, CultureInfo.InvariantCulture, out httpPort)
+				|| !int.TryParse(args[4], NumberStyles.None, CultureInfo.InvariantCulture, out rtspPort))
 			{
 				Console.Error.WriteLine("usage: GrabFrames.exe <brand> <model> <ip> <httpPort> <rtspPort> <user> <password> <frames> <outputFolder> [cameraNumber] [WxH] [onvif]");
 				return 2;
@@ -31,8 +33,8 @@ namespace GrabFrames
 				BrandName = args[0],
 				ModelName = args[1],
 				IPAddress = args[2],
-				HttpPort = int.Parse(args[3], CultureInfo.InvariantCulture),
-				RtspPort = int.Parse(args[4], CultureInfo.InvariantCulture),
+				HttpPort = httpPort,
+				RtspPort = rtspPort,
 				UserName = args[5],
 				Password = args[6],
 			};

@@ -279,6 +279,10 @@ namespace BufferedFrameGrabbing
             if (this.isVideoSourceRunning)
                 Stop();
 
+            // the serveThread waits on the waitHandle until it leaves its loop
+            if (this.serveThread != null && this.serveThread != Thread.CurrentThread)
+                this.serveThread.Join();
+
             if (this.waitHandle != null)
             {
                 this.waitHandle.Dispose();

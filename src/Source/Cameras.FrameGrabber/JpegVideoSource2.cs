@@ -132,8 +132,11 @@ namespace Cameras.FrameGrabber
                 }
                 catch (WebException webException)
                 {
-                    IsRunning = false;
-                    OnFrameGrabbingError(webException);
+                    if (IsRunning)
+                    {
+                        IsRunning = false;
+                        OnFrameGrabbingError(webException);
+                    }
                 }
             }
         }

@@ -93,6 +93,7 @@ namespace CaptureFilters
 			int eaten = 0;
 			if (NativeMethods.MkParseDisplayName(context, cameraIdentifier, ref eaten, out IMoniker moniker) != 0)
 			{
+				SafeRelease(ref context);
 				return null;
 			}
 

@@ -235,7 +235,13 @@ namespace IpCameraCapture
 		{
 			if (IsRunning)
 			{
-				return;
+				if (!stopSignal)
+				{
+					return;
+				}
+
+				// A stopped worker thread is still finishing: wait for it before starting a new one.
+				workerThread?.Join();
 			}
 
 			// Indicates if the video source must be stopped.
@@ -255,11 +261,8 @@ namespace IpCameraCapture
 			if (!IsRunning) { return; }
 			stopSignal = true;
 			OnGrabbingStopped(EventArgs.Empty);
-			if (httpWebRequest != null)
-			{
-				// Abort the pending request.
-				httpWebRequest.Abort();
-			}
+			// Abort the pending request (the worker thread may release it meanwhile).
+			httpWebRequest?.Abort();
 		}
 
 		~IpCameraFrameGrabber()
@@ -512,6 +515,8 @@ namespace IpCameraCapture
 		private void HandleException(Exception exc2)
 		{
 			WriteErrorReport(exc2);
+			// Release CPU before the next attempt.
+			Thread.Sleep(250);
 		}
 
 		private void WriteErrorReport(Exception exc2)

@@ -84,6 +84,7 @@ namespace CameraCaptureBridge
             if (imageUrlRetriever == null) return;
 
             RemoveImageUrlRetrieverEventHandlers(imageUrlRetriever);
+            imageUrlRetriever.Stop();
 
             imageUrlRetriever = null;
         }
@@ -267,8 +268,9 @@ namespace CameraCaptureBridge
 
             // IMPORTANT: only use the ImageCommand if camera is onvif compliant, else use ImageUrl
             string imageUrl = setings.IsOnvifCamera ? e.ImageCommand : e.GetImageUrlString(setings.IPAddress, setings.HttpPort, setings.RtspPort);
-            BeginDirectShowOrRtspCapture(imageUrl, e.VideoFormat);
+            // set before the video source exists, so StopCapture stops the video source from now on
             retrievalFinished = true;
+            BeginDirectShowOrRtspCapture(imageUrl, e.VideoFormat);
         }
 
         // 

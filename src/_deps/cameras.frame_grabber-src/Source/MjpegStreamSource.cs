@@ -147,9 +147,10 @@ namespace MjpegFrameGrabbing
 
         private void DownloadStream()
         {
+            HttpWebRequest httpWebRequest = null;
             try
             {
-                HttpWebRequest httpWebRequest = CreateHttpWebRequest();
+                httpWebRequest = CreateHttpWebRequest();
                 HttpWebResponse httpWebResponse = (HttpWebResponse)httpWebRequest.GetResponse();
 
                 string contentType = httpWebResponse.ContentType;
@@ -180,6 +181,7 @@ namespace MjpegFrameGrabbing
             {
                 if (NetworkInterface.GetIsNetworkAvailable() == false)
                 {
+                    IsRunning = false;
                     OnFrameGrabbingError(CaptureFailureReason.NetworkFailed, Resources.NetworkFailedMessage());
                     return;
                 }
@@ -191,6 +193,12 @@ namespace MjpegFrameGrabbing
             }
             catch (ExternalException)
             {
+                ReportPreviewNotAvailable();
+            }
+            finally
+            {
+                // releases the response and its connection however the download ended
+                httpWebRequest?.Abort();
             }
         }
 

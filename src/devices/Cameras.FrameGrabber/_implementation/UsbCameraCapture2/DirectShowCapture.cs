@@ -78,7 +78,6 @@ namespace UsbCameraCapture2
         {
             this.settings = settings;
             this.sampleGrabberCallback = new SampleGrabberCallback();
-            this.sampleGrabberCallback.AddFrameGrabbedHandler(this.OnFrameGrabbed);
         }
 
         #endregion Constructor
@@ -106,6 +105,7 @@ namespace UsbCameraCapture2
             this.BuildGraph();
             this.ConfigureResolution();
             this.ConnectPins();
+            this.sampleGrabberCallback.AddFrameGrabbedHandler(this.OnFrameGrabbed);
             this.RunGraph();
         }
 
@@ -171,6 +171,7 @@ namespace UsbCameraCapture2
 
             object streamConfig;
             captureGraphBuilder.FindInterface(PinCategory.Capture, MediaType.Video, captureFilter, typeof(IAMStreamConfig).GUID, out streamConfig);
+            ReleaseComObject(ref streamConfig);
         }
 
         private void ConfigureResolution()
@@ -226,24 +227,34 @@ namespace UsbCameraCapture2
 
             var capabilityBuffer = Marshal.AllocCoTaskMem(capabilitySize);
 
-            for (var i = 0; i < capabilityCount; i++)
+            try
             {
-                AMMediaType mediaType;
-                var result = streamConfig.GetStreamCaps(i, out mediaType, capabilityBuffer);
-                DsError.ThrowExceptionForHR(result);
-
-                var videoInfo = new VideoInfoHeader();
-                Marshal.PtrToStructure(mediaType.formatPtr, videoInfo);
-
-                if (videoInfo.BmiHeader.Width == resolution.Width && videoInfo.BmiHeader.Height == resolution.Height)
+                for (var i = 0; i < capabilityCount; i++)
                 {
-                    DsError.ThrowExceptionForHR(streamConfig.SetFormat(mediaType));
+                    AMMediaType mediaType;
+                    var result = streamConfig.GetStreamCaps(i, out mediaType, capabilityBuffer);
+                    DsError.ThrowExceptionForHR(result);
+
+                    try
+                    {
+                        var videoInfo = new VideoInfoHeader();
+                        Marshal.PtrToStructure(mediaType.formatPtr, videoInfo);
+
+                        if (videoInfo.BmiHeader.Width == resolution.Width && videoInfo.BmiHeader.Height == resolution.Height)
+                        {
+                            DsError.ThrowExceptionForHR(streamConfig.SetFormat(mediaType));
+                        }
+                    }
+                    finally
+                    {
+                        DsUtils.FreeAMMediaType(mediaType);
+                    }
                 }
-
-                DsUtils.FreeAMMediaType(mediaType);
             }
-
-            Marshal.FreeCoTaskMem(capabilityBuffer);
+            finally
+            {
+                Marshal.FreeCoTaskMem(capabilityBuffer);
+            }
         }
 
         private Size GetCurrentResolution()
@@ -304,15 +315,21 @@ namespace UsbCameraCapture2
 
             this.sampleGrabberCallback.RemoveFrameGrabbedHandler(this.OnFrameGrabbed);
 
-            DsError.ThrowExceptionForHR(((IMediaControl)this.filterGraph).Stop());
-
-            this.ReleaseComObjects();
+            try
+            {
+                DsError.ThrowExceptionForHR(((IMediaControl)this.filterGraph).Stop());
+            }
+            finally
+            {
+                this.ReleaseComObjects();
+            }
         }
 
         private void ReleaseComObjects()
         {
             ReleaseComObject(ref captureFilter);
             ReleaseComObject(ref sampleGrabber);
+            ReleaseComObject(ref captureGraphBuilder);
             ReleaseComObject(ref filterGraph);
         }
 

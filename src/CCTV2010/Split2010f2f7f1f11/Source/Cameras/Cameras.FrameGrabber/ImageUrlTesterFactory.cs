@@ -67,7 +67,9 @@ internal class HttpJpegFrameGrabber : IJpegFrameGrabber, IDisposable
 			_request = CreateHttpWebRequest();      
 			using (WebResponse response = _request.GetResponse()) {
 			Stream stream = response.GetResponseStream();
-			return LoadImage(stream);
+			using (Image image = LoadImage(stream)) {
+			return DSUtilities.Drawing.ImageUtilities.CreateDeepCopy(image);
+			}
 			}
 		}
 	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
