@@ -37,7 +37,6 @@ namespace Cameras.FrameGrabber
                 string data = ReadData(istream);
 
                 istream.Dispose();
-                response.Close();
 
                 return data;
             }

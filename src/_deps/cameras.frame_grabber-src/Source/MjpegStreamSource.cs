@@ -166,8 +166,6 @@ namespace MjpegFrameGrabbing
                 string contentBoundaryParameter = GetBoundary(contentType);
                 boundaryBytes = GetAsciiBytes(contentBoundaryParameter);
                 ReadFrames(responseStream);
-
-                httpWebRequest.Abort();
             }
             catch (WebException webException)
             {
