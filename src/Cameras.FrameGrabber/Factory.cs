@@ -3,7 +3,7 @@ namespace Cameras.FrameGrabber
 	using System;
 	using CameraCaptureBridge;
 	using Cameras.Settings;
-	using ntSCmOy2ES29kXRZa0;
+	using FrameGrabberFactories;
 	using StatefulFrameGrabbers;
 
 	/// <summary>

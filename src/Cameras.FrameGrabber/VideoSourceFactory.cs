@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using BufferedFrameGrabbing;
 using IpCameraCapture;
-using IpCameraCapture2;
 using MjpegFrameGrabbing;
 using UsbCameraCapture;
 using Cameras.Settings;

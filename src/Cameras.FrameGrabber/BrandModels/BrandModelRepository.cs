@@ -1,7 +1,7 @@
 using Authenticators;
 using HttpRequestConfiguration;
 
-namespace Odxc0hTqu2NZTgsXJG
+namespace BrandModels
 {
     /// <summary>
     /// Knows which brands and models need their requests configured.

@@ -6,7 +6,7 @@ using Cameras.FrameGrabber;
 using Cameras.Settings;
 using Cameras.FrameGrabber.Properties;
 
-namespace IpCameraCapture2 {
+namespace IpCameraCapture {
 	/// <summary>
 	/// Video source based on <see cref="RtspGrabber"/>
 	/// </summary>

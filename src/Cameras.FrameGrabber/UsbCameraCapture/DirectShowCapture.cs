@@ -11,7 +11,7 @@ using Cameras.FrameGrabber;
 using Cameras.Exceptions;
 using StringResources;
 
-namespace UsbCameraCapture2
+namespace UsbCameraCapture
 {
     internal sealed class DirectShowCapture : IDisposable
     {

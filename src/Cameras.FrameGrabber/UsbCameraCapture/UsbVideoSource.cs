@@ -3,7 +3,6 @@ using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using System.Runtime.InteropServices;
 using Cameras.Settings;
-using UsbCameraCapture2;
 
 namespace UsbCameraCapture
 {

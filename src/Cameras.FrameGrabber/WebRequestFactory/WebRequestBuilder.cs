@@ -1,6 +1,6 @@
 using System.Net;
 using Authenticators;
-using Odxc0hTqu2NZTgsXJG;
+using BrandModels;
 
 namespace WebRequestFactory
 {

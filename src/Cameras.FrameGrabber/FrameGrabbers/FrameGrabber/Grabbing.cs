@@ -5,7 +5,7 @@ using GrabbingErrorStates;
 using StateChangeEvents;
 using StoppingStates;
 
-namespace GrabberChecks
+namespace GrabbingStates
 {
     internal sealed class GrabbingState : FrameGrabberStateBase
     {

@@ -1,7 +1,7 @@
 using Cameras.FrameGrabber;
 using Cameras.Settings;
 
-namespace ntSCmOy2ES29kXRZa0
+namespace FrameGrabberFactories
 {
 	internal interface IFrameGrabberFactory
 	{
