@@ -7,83 +7,70 @@ using System.Threading;
 using System.Windows.Forms;
 using System.Drawing;
 namespace Cameras.FrameGrabber {
-public class ImageUrlTesterFactory : IImageUrlTesterFactory 
-{
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
-		public IImageUrlTester CreateHttpBasedImageUrlTester(string brandName, string modelName) 
+	public class ImageUrlTesterFactory : IImageUrlTesterFactory
+	{
+		public IImageUrlTester CreateHttpBasedImageUrlTester(string brandName, string modelName)
 		{
 			return new HttpBasedImageUrlTester(brandName, modelName);
 		}
-	
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
+
 		public IImageUrlTester CreateRtspBasedImageUrlTester() {
 			return new Cameras.Rtsp.RtspImageUrlTester();
 		}
-	
-	#region IImageUrlTesterFactory Members
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
-		public IImageUrlTester CreateImageUrlTester(IImageCommand imageCommand, string brandName, string modelName){            
-            if (imageCommand.IsHttpBasedImageUrl())
-                return CreateHttpBasedImageUrlTester(brandName, modelName);
 
-            if (imageCommand.IsRtspBasedImageUrl())
-                return CreateRtspBasedImageUrlTester();
+		#region IImageUrlTesterFactory Members
+		public IImageUrlTester CreateImageUrlTester(IImageCommand imageCommand, string brandName, string modelName){
+			if (imageCommand.IsHttpBasedImageUrl())
+				return CreateHttpBasedImageUrlTester(brandName, modelName);
 
-            return null;
-        }
-	
-	#endregion
-}
+			if (imageCommand.IsRtspBasedImageUrl())
+				return CreateRtspBasedImageUrlTester();
+
+			return null;
+		}
+
+		#endregion
+	}
 }
 namespace Cameras.Exceptions {
-internal sealed class CameraException : Exception 
-{
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
+	internal sealed class CameraException : Exception
+	{
 		public CameraException(string message) : base(message){}
-}
+	}
 }
 namespace Cameras.JpegHttp {
-using Cameras.FrameGrabber;
-internal class HttpJpegFrameGrabber : IJpegFrameGrabber, IDisposable 
-{
-	private readonly string _url;
-	private readonly NetworkCredential _credential;
-	private HttpWebRequest _request;
+	using Cameras.FrameGrabber;
+	internal class HttpJpegFrameGrabber : IJpegFrameGrabber, IDisposable
+	{
+		private readonly string _url;
+		private readonly NetworkCredential _credential;
+		private HttpWebRequest _request;
 
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
-		public HttpJpegFrameGrabber(string url, NetworkCredential credential) 
+		public HttpJpegFrameGrabber(string url, NetworkCredential credential)
 		{
-			this._url  = url;    
+			this._url  = url;
 			this._credential = credential;
 		}
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
+
 		public Image Grab() {
-			_request = CreateHttpWebRequest();      
+			_request = CreateHttpWebRequest();
 			using (WebResponse response = _request.GetResponse()) {
-			Stream stream = response.GetResponseStream();
-			using (Image image = LoadImage(stream)) {
-			return DSUtilities.Drawing.ImageUtilities.CreateDeepCopy(image);
-			}
+				Stream stream = response.GetResponseStream();
+				using (Image image = LoadImage(stream)) {
+					return DSUtilities.Drawing.ImageUtilities.CreateDeepCopy(image);
+				}
 			}
 		}
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
+
 		private HttpWebRequest CreateHttpWebRequest()
-		{   
+		{
 			HttpWebRequest request = (HttpWebRequest)WebRequest.Create(this._url);
-			request.Credentials = this._credential;        
-			request.Timeout = 30000;        
+			request.Credentials = this._credential;
+			request.Timeout = 30000;
 			return request;
 		}
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
-		private static Image LoadImage(Stream stream) 
+
+		private static Image LoadImage(Stream stream)
 		{
 			try {
 				return Image.FromStream(stream);
@@ -93,24 +80,20 @@ internal class HttpJpegFrameGrabber : IJpegFrameGrabber, IDisposable
 				return null; // image stream data corrupted
 			}
 		}
-	
-	#region IJpegFrameGrabber Members
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
+
+		#region IJpegFrameGrabber Members
 		public void Abort()
 		{
-			if(this._request != null) this._request.Abort();        
+			if(this._request != null) this._request.Abort();
 		}
-	
-	#endregion
-	#region IDisposable Members
-	[global::System.Runtime.CompilerServices.MethodImpl(global::System.Runtime.CompilerServices.MethodImplOptions.NoInlining)] 
-		
-		public void Dispose() {       
-			this.Abort();       
-			this._request = null;    
+
+		#endregion
+		#region IDisposable Members
+		public void Dispose() {
+			this.Abort();
+			this._request = null;
 		}
-	
-	#endregion
-}
+
+		#endregion
+	}
 }

@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber.Properties;
 using System.Net;
 using System.Net.NetworkInformation;
@@ -14,7 +13,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Gets the Failure Details of the Exception.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public FailureDetails GetFailureDetails(WebException exception)
         {
             if (exception == null)
@@ -75,7 +73,6 @@ namespace Cameras.FrameGrabber
         /// <param name="reason">The Capture Failure Reason.</param>
         /// <param name="description">The FailureDescription.</param>
         /// <returns>The new instance.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static FailureDetails CreateFailureDetails(CaptureFailureReason reason, string description)
         {
             return new FailureDetails(reason, description);
@@ -86,7 +83,6 @@ namespace Cameras.FrameGrabber
         /// </summary>
         /// <param name="webResponse">The WebResponse</param>
         /// <returns>The failure details.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static FailureDetails GetProtocolErrorDetails(HttpWebResponse webResponse)
         {
             switch (webResponse.StatusCode)
@@ -116,7 +112,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Examines whether the network is offline.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static bool IsNetworkOffline()
         {
             return !NetworkInterface.GetIsNetworkAvailable();
@@ -125,7 +120,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Gets Failure Details for Connection closed
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static FailureDetails GetConnectionClosedDetails(HttpStatusCode statusCode)
         {
             if (statusCode != HttpStatusCode.OK)

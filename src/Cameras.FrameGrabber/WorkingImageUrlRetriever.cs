@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using System.Collections.Generic;
 using Cameras.Settings;
@@ -14,22 +13,21 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Gets the Capture Failure Reason.
         /// </summary>
-        public CaptureFailureReason FailureReason { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+        public CaptureFailureReason FailureReason { get; private set; }
 
         /// <summary>
         /// Gets the Failure Description.
         /// </summary>
-        public string FailureDescription { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+        public string FailureDescription { get; private set; }
 
         /// <summary>
         /// Gets or sets the Request timeout.
         /// </summary>
-        public TimeSpan RequestTimeout { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] set; }
+        public TimeSpan RequestTimeout { get; set; }
 
         /// <summary>
         /// Creates a new instance of the WorkingImageUrlRetriever class.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public WorkingImageUrlRetriever(IImageUrlSourceFactory imageUrlSourceFactory, IImageUrlTesterFactory imageUrlTesterFactory)
         {
             this.imageUrlSourceFactory = imageUrlSourceFactory;
@@ -41,7 +39,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Initializes all configuration/fields.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void Initialize()
         {
             RequestTimeout = TimeSpan.FromSeconds(100);
@@ -52,7 +49,6 @@ namespace Cameras.FrameGrabber
         /// </summary>
         /// <param name="captureSettings">The Camera capture settings.</param>
         /// <returns>A working image command url. If non is found null is returned.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public IImageCommand GetWorkingImageUrl(IIPCameraCaptureSettings captureSettings)
         {
             isStopped = false;
@@ -95,7 +91,6 @@ namespace Cameras.FrameGrabber
         /// </summary>
         /// <param name="captureSettings">The Camera capture settings.</param>
         /// <returns>The ONVIF camera.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static Onvif.OnvifCamera CreateOnvifCamera(IIPCameraCaptureSettings captureSettings)
         {
             var credentials = new Onvif.Credentials
@@ -112,7 +107,6 @@ namespace Cameras.FrameGrabber
         /// </summary>
         /// <param name="captureSettings">The Camera capture settings.</param>
         /// <returns>The image url source.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private IImageUrlSource CreateImageUrlSource(IIPCameraCaptureSettings captureSettings)
         {
             return imageUrlSourceFactory.CreateImageUrlSource(captureSettings.BrandName, 
@@ -125,7 +119,6 @@ namespace Cameras.FrameGrabber
         /// </summary>
         /// <param name="captureSettings">The Camera capture settings.</param>
         /// <returns>The command, or null if no model is set.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static string GetStreamInfoRetrievalCommand(IIPCameraCaptureSettings captureSettings)
         {
             if (captureSettings.ModelName == null)
@@ -142,7 +135,6 @@ namespace Cameras.FrameGrabber
         /// <param name="imageCommands">The image commands to check.</param>
         /// <param name="captureSettings">The Capture settings used to build the image commands.</param>
         /// <returns>The working image command, or null if none is working.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private IImageCommand FindWorkingImageCommand(IEnumerable<IImageCommand> imageCommands, IIPCameraCaptureSettings captureSettings)
         {
             foreach (IImageCommand imageCommand in imageCommands)
@@ -168,7 +160,6 @@ namespace Cameras.FrameGrabber
         /// Determines whether the Access Denied (due to missing credentails or wrong credentials) has occured.
         /// </summary>
         /// <returns>True if acccess denied has occured</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private Boolean IsAccessDenied()
         {
             return FailureReason == CaptureFailureReason.AccessDenied;
@@ -180,7 +171,6 @@ namespace Cameras.FrameGrabber
         /// <param name="imageCommand">The image command to check.</param>
         /// <param name="captureSettings">The Capture settings used to build the image command.</param>
         /// <returns>True if the image command is working.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private Boolean IsImageCommandWorking(IImageCommand imageCommand, IIPCameraCaptureSettings captureSettings)
         {
             imageUrlTester = CreateImageUrlTester(imageCommand, captureSettings);
@@ -214,7 +204,6 @@ namespace Cameras.FrameGrabber
         /// <param name="imageCommand">The image command to check.</param>
         /// <param name="captureSettings">The Capture settings used to build the image command.</param>
         /// <returns>The image url tester.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private IImageUrlTester CreateImageUrlTester(IImageCommand imageCommand, IIPCameraCaptureSettings captureSettings)
         {
             IImageUrlTester imageUrlTester = imageUrlTesterFactory.CreateImageUrlTester(imageCommand, 
@@ -234,7 +223,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Event: Url failed.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnImageUrlFailed(object sender, ImageUrlFailedEventArgs e)
         {
             FailureReason = e.FailureReason;
@@ -247,7 +235,6 @@ namespace Cameras.FrameGrabber
         /// <param name="imageCommand">The image command: It may override the port to be used.</param>
         /// <param name="captureSettings">The capture settings which contains ports to use.</param>
         /// <returns>The appropriate port.</returns>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private static Int32 DeterminePort(IImageCommand imageCommand, IIPCameraCaptureSettings captureSettings)
         {
             return imageCommand.DeterminePortToUse(captureSettings.HttpPort, captureSettings.RtspPort);
@@ -256,7 +243,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Stops the work.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Stop()
         {
             StopWork();
@@ -265,7 +251,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Stops the work.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void StopWork()
         {
             isStopped = true;
@@ -279,7 +264,6 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Determines whether an image url tester has been created.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private Boolean HasImageUrlTester()
         {
             return imageUrlTester != null;

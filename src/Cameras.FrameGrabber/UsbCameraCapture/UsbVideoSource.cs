@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using System.Runtime.InteropServices;
 using Cameras.Settings;
@@ -11,14 +10,12 @@ namespace UsbCameraCapture
     /// </summary>
     internal sealed class UsbVideoSource : IVideoSource, IDisposable
     {
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public UsbVideoSource(IUsbCameraCaptureSettings settings)
         {
             capture = new DirectShowCapture(settings);
             capture.NewFrameGrabbed += OnCaptureNewFrameGrabbed;
         }
 
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnCaptureNewFrameGrabbed(object o, NewFrameGrabbedEventArgs e)
         {
             OnNewFrameGrabbed(e);
@@ -27,7 +24,6 @@ namespace UsbCameraCapture
         /// <summary>
         ///     Raises the NewFrameGrabbed event.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnNewFrameGrabbed(NewFrameGrabbedEventArgs e)
         {
             EventHandler<NewFrameGrabbedEventArgs> handler = NewFrameGrabbed;
@@ -41,7 +37,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Runs the Usb camera to start reading the video frames.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Start()
         {
             IsRunning = true;
@@ -68,7 +63,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Raises the FrameGrabbingError event.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnFrameGrabbingError(FailureDetails failureDetails)
         {
             var frameGrabbingErrorEventArgs = new FrameGrabbingErrorEventArgs(failureDetails.Reason,
@@ -86,7 +80,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Stops the Usb Camera from working.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Stop()
         {
             IsRunning = false;
@@ -98,7 +91,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Raises the GrabbingStopped event.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         private void OnGrabbingStopped()
         {
             EventHandler handler = GrabbingStopped;
@@ -112,7 +104,6 @@ namespace UsbCameraCapture
         /// <summary>
         /// Releases allocated resources.
         /// </summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public void Dispose()
         {
             capture.NewFrameGrabbed -= OnCaptureNewFrameGrabbed;
@@ -143,21 +134,21 @@ namespace UsbCameraCapture
         /// <summary>
         /// Gets whether the capture is running.
         /// </summary>
-        public bool IsRunning { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+        public bool IsRunning { get; private set; }
 
         /// <summary>
         /// Returns the current Frame rate.
         /// </summary>
-        public double CurrentFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.FrameRateAchieved; } }
+        public double CurrentFrameRate { get { return capture.FrameRateAchieved; } }
 
         /// <summary>
         /// Gets the Audio Format
         /// </summary>
-        public AudioFormat AudioFormat { [MethodImpl(MethodImplOptions.NoInlining)] get; [MethodImpl(MethodImplOptions.NoInlining)] private set; }
+        public AudioFormat AudioFormat { get; private set; }
 
         /// <summary>
         /// Gets or sets Preferred Frame Rate
         /// </summary>
-        public FrameRateLevel PreferredFrameRate { [MethodImpl(MethodImplOptions.NoInlining)] get { return capture.FrameRate; } [MethodImpl(MethodImplOptions.NoInlining)] set { capture.FrameRate = value; } }
+        public FrameRateLevel PreferredFrameRate { get { return capture.FrameRate; } set { capture.FrameRate = value; } }
     }
 }

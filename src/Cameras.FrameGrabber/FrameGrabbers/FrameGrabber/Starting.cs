@@ -1,6 +1,5 @@
 #region
 
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using Cameras.FrameGrabber.States;
 using FrameGrabberStateCore;
@@ -14,10 +13,6 @@ using StoppingStates;
 
 namespace StartingStates
 {
-    #region
-
-    #endregion
-
     // /<sumary>
     //  The class which represents Starting state
     // </sumary> 
@@ -31,7 +26,6 @@ namespace StartingStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public StartingState(IFrameGrabber o)
         {
             frameGrabber = o;
@@ -44,8 +38,6 @@ namespace StartingStates
         ///<summary>
         // Gets state identifier
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [SpecialName]
         public override FrameGrabberState GetState()
         {
             return FrameGrabberState.Starting;
@@ -58,7 +50,6 @@ namespace StartingStates
         ///<summary>
         // Stop video capture
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void StopCapture()
         {
             RaiseStateTransition(
@@ -73,7 +64,6 @@ namespace StartingStates
         ///<summary>
         // Switch to grabbing error state
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void HandleFrameGrabbingError()
         {
             RaiseStateTransition(
@@ -87,7 +77,6 @@ namespace StartingStates
         ///<summary>
         // Switch to grabbing state
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool IsFrameGrabbingEnabled()
         {
             RaiseStateTransition(
@@ -103,7 +92,6 @@ namespace StartingStates
         ///<summary>
         // Switch to grabbing state
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool IsAudioSampleGrabbingEnabled()
         {
             RaiseStateTransition(
@@ -119,7 +107,6 @@ namespace StartingStates
         ///<summary>
         // Switch to stopped state
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void HandleGrabbingStopped()
         {
             RaiseStateTransition(

@@ -25,9 +25,6 @@ namespace StateChangeEvents
         ///<summary>
         // frame grabber state
         ///</summary>
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        [System.Runtime.CompilerServices.SpecialName]
         public FrameGrabberStateBase
             State()
         {
@@ -41,8 +38,6 @@ namespace StateChangeEvents
         // /<summary>
         //  constructor
         // </summary>
-        [System.Runtime.CompilerServices.MethodImpl(
-            System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
         public StateChangedEventArgs2(FrameGrabberStateBase o)
         {
             state = o;

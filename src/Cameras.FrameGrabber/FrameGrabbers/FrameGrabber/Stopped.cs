@@ -1,6 +1,5 @@
 #region
 
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using Cameras.FrameGrabber.States;
 using FrameGrabberStateCore;
@@ -11,10 +10,6 @@ using StateChangeEvents;
 
 namespace StoppedStates
 {
-    #region
-
-    #endregion
-
     // /<sumary>
     //  The class which represents Stopped state
     // </sumary> 
@@ -28,7 +23,6 @@ namespace StoppedStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public StoppedState(IFrameGrabber o)
         {
             frameGrabber = o;
@@ -41,8 +35,6 @@ namespace StoppedStates
         ///<summary>
         // Gets state identifier
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [SpecialName]
         public override FrameGrabberState GetState()
         {
             return FrameGrabberState.Stopped;
@@ -55,7 +47,6 @@ namespace StoppedStates
         ///<summary>
         // Start video capture
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void StartCapture()
         {
             RaiseStateTransition(
@@ -70,7 +61,6 @@ namespace StoppedStates
         ///<summary>
         // Stop video capture
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void StopCapture()
         {
         }

@@ -1,6 +1,5 @@
 #region
 
-using System.Runtime.CompilerServices;
 using Cameras.FrameGrabber;
 using Cameras.FrameGrabber.States;
 using FrameGrabberStateCore;
@@ -11,10 +10,6 @@ using StoppedStates;
 
 namespace StoppingStates
 {
-    #region
-
-    #endregion
-
     // /<sumary>
     //  The class which represents Stopping state
     // </sumary> 
@@ -28,7 +23,6 @@ namespace StoppingStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public StoppingState(IFrameGrabber o)
         {
             frameGrabber = o;
@@ -41,8 +35,6 @@ namespace StoppingStates
         ///<summary>
         // Gets state identifier
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [SpecialName]
         public override FrameGrabberState GetState()
         {
             return FrameGrabberState.Stopping;
@@ -55,7 +47,6 @@ namespace StoppingStates
         ///<summary>
         // Switch to stopped state
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void HandleGrabbingStopped()
         {
             RaiseStateTransition(
@@ -69,7 +60,6 @@ namespace StoppingStates
         ///<summary>
         // Stop video capture
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override void StopCapture()
         {
         }
@@ -81,7 +71,6 @@ namespace StoppingStates
         ///<summary>
         // Frame grabbing is not enabled while stopping
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool IsFrameGrabbingEnabled()
         {
             return false;
@@ -94,7 +83,6 @@ namespace StoppingStates
         ///<summary>
         // Audio sample grabbing is not enabled while stopping
         ///</summary>
-        [MethodImpl(MethodImplOptions.NoInlining)]
         public override bool IsAudioSampleGrabbingEnabled()
         {
             return false;
