@@ -53,11 +53,9 @@ namespace Cameras.FrameGrabber
         /// <returns></returns>
         private static Stream GetResponseStream(WebResponse response)
         {
-            Stream istream;
-
             try
             {
-                istream = response.GetResponseStream();
+                return response.GetResponseStream();
             }
             catch (WebException we)
             {
@@ -70,7 +68,6 @@ namespace Cameras.FrameGrabber
 
                 throw;
             }
-            return istream;
         }
 
         /// <summary>
@@ -80,17 +77,14 @@ namespace Cameras.FrameGrabber
         /// <returns></returns>
         private static WebResponse ReceiveResponse(WebRequest req)
         {
-            WebResponse response;
-
             try
             {
-                response = req.GetResponse();
+                return req.GetResponse();
             }
             catch (Exception)
             {
                 return null;
             }
-            return response;
         }
 
         /// <summary>
@@ -100,13 +94,10 @@ namespace Cameras.FrameGrabber
         /// <returns></returns>
         private static string ReadData(Stream istream)
         {
-            string data;
-
             using (StreamReader sr = new StreamReader(istream, Encoding.UTF8, true))
             {
-                data = sr.ReadToEnd();
+                return sr.ReadToEnd();
             }
-            return data;
         }
 
         

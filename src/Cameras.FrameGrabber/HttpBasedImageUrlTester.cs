@@ -98,12 +98,11 @@ namespace Cameras.FrameGrabber
         
         private static void setRequestCredentialInfo(HttpWebRequest webRequest, string username, string password)
         {
-            var credentialCache = new NetworkCredential
+            webRequest.Credentials = new NetworkCredential
             {
                 UserName = username,
                 Password = password
             };
-            webRequest.Credentials = credentialCache;
         }
 
         /// <summary>

@@ -106,13 +106,12 @@ namespace Cameras.FrameGrabber
 
         private Thread CreateFrameGatheringThread()
         {
-            var frameGatherer = new Thread(GatherFrame)
+            return new Thread(GatherFrame)
             {
                 Name = "FrameGrabber." + nameof(JpegVideoSource2),
                 Priority = ThreadPriority.Lowest,
                 IsBackground = true
             };
-            return frameGatherer;
         }
 
         /// <summary>
@@ -184,7 +183,7 @@ namespace Cameras.FrameGrabber
         public void Dispose()
         {
             IsRunning = false;
-            ((IDisposable) m_jpegFrameGrabber).Dispose();
+            m_jpegFrameGrabber.Dispose();
         }
 
         #endregion

@@ -68,11 +68,8 @@ namespace FrameGrabbing
                 return 0;
             }
 
-            int stride;
-            Bitmap sourceBitmap;
-            
-            stride = FrameSize.Width * 3;
-            sourceBitmap = new Bitmap(FrameSize.Width, FrameSize.Height, stride,  PixelFormat.Format24bppRgb, tempBuff);
+            int stride = FrameSize.Width * 3;
+            Bitmap sourceBitmap = new Bitmap(FrameSize.Width, FrameSize.Height, stride,  PixelFormat.Format24bppRgb, tempBuff);
             sourceBitmap.RotateFlip(RotateFlipType.Rotate180FlipX);
 
             OnNewFrameGrabbed(sourceBitmap, sampleTime);
