@@ -16,12 +16,12 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Represents http request string
         /// </summary>
-        private string responsString;
+        private string responseString;
 
         /// <summary>
         /// Streams read from the response, by index
         /// </summary>
-        private Dictionary<int, StreamInfo> visualizer;
+        private Dictionary<int, StreamInfo> streams;
 
         /// <summary>
         /// Whether the reader is disposed
@@ -35,19 +35,19 @@ namespace Cameras.FrameGrabber
         /// <returns>A set of streams</returns>
         protected override IEnumerable<StreamInfo> ReadResponse(string response)
         {
-            responsString = response;
-            visualizer = new Dictionary<int, StreamInfo>();    
-            for (int i = 0; i < stream.Length; i++)
+            responseString = response;
+            streams = new Dictionary<int, StreamInfo>();    
+            for (int i = 0; i < codecKeys.Length; i++)
             {
                 ExtractStreamInfo(i);
             }
 
-            for (int i = 0; i < visualizer.Count; i++)
+            for (int i = 0; i < streams.Count; i++)
             {
                 ExtractStreamSpecificInfo(i);
             }
 
-            return visualizer.Values;
+            return streams.Values;
         }
 
         /// <summary>
@@ -56,9 +56,9 @@ namespace Cameras.FrameGrabber
         /// <param name="i">The index of information</param>
         private void ExtractStreamInfo(int i)
         {
-            var t = responsString.IndexOf(stream[i], StringComparison.OrdinalIgnoreCase) + stream[i].Length;
-            var c = responsString.IndexOf("=", t + 1, StringComparison.OrdinalIgnoreCase) - t;
-            visualizer.Add(i, new StreamInfo(GetVideoMode(responsString.Substring(t, c)), string.Empty));
+            var start = responseString.IndexOf(codecKeys[i], StringComparison.OrdinalIgnoreCase) + codecKeys[i].Length;
+            var length = responseString.IndexOf("=", start + 1, StringComparison.OrdinalIgnoreCase) - start;
+            streams.Add(i, new StreamInfo(GetVideoMode(responseString.Substring(start, length)), string.Empty));
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace Cameras.FrameGrabber
         /// <param name="i">The index of stream specific information</param>
         private void ExtractStreamSpecificInfo(int i)
         {
-            var streamInfo = visualizer[i];
+            var streamInfo = streams[i];
             switch (streamInfo.VideoFormats)
             {
                 case VideoFormats.Jpeg:
@@ -92,7 +92,7 @@ namespace Cameras.FrameGrabber
                     break;
                 case VideoFormats.Mjpg:
                 case VideoFormats.Wmv3:
-                    ExtractMjepgInfo(i);
+                    ExtractRtspInfo(i);
                     break;
             }                        
         }
@@ -101,11 +101,11 @@ namespace Cameras.FrameGrabber
         /// Extracts streaming(rtsp) information by parsing serverResponse using streaming(rtsp) array
         /// </summary>
         /// <param name="i">The index of stream specific information</param>
-        private void ExtractMjepgInfo(int i)
+        private void ExtractRtspInfo(int i)
         {            
-            var t = responsString.IndexOf(resolutionStream[i], StringComparison.OrdinalIgnoreCase) + resolutionStream[i].Length;
-            var c = responsString.IndexOf("=", t + 1, StringComparison.OrdinalIgnoreCase) - t;
-            visualizer[i] = new StreamInfo(visualizer[i].VideoFormats, string.Format(CultureInfo.InvariantCulture, "{0}{1}", Resources.SiteAddress, responsString.Substring(t, c)));
+            var start = responseString.IndexOf(rtspKeys[i], StringComparison.OrdinalIgnoreCase) + rtspKeys[i].Length;
+            var length = responseString.IndexOf("=", start + 1, StringComparison.OrdinalIgnoreCase) - start;
+            streams[i] = new StreamInfo(streams[i].VideoFormats, string.Format(CultureInfo.InvariantCulture, "{0}{1}", Resources.SiteAddress, responseString.Substring(start, length)));
         }
 
         /// <summary>
@@ -114,9 +114,9 @@ namespace Cameras.FrameGrabber
         /// <param name="i">The index of stream specific information</param>
         private void ExtractJpegInfo(int i)
         {
-            var t = responsString.IndexOf(resolution[i], StringComparison.OrdinalIgnoreCase) + resolution[i].Length;
-            var c = responsString.IndexOf("=", t + 1, StringComparison.OrdinalIgnoreCase) - t;
-            visualizer[i] = new StreamInfo(VideoFormats.Jpeg, string.Format(CultureInfo.InvariantCulture, "{0}{1}", Resources.SiteAddress, responsString.Substring(t, c)));
+            var start = responseString.IndexOf(snapshotKeys[i], StringComparison.OrdinalIgnoreCase) + snapshotKeys[i].Length;
+            var length = responseString.IndexOf("=", start + 1, StringComparison.OrdinalIgnoreCase) - start;
+            streams[i] = new StreamInfo(VideoFormats.Jpeg, string.Format(CultureInfo.InvariantCulture, "{0}{1}", Resources.SiteAddress, responseString.Substring(start, length)));
         }
 
         /// <summary>
@@ -152,13 +152,13 @@ namespace Cameras.FrameGrabber
                 return;
 
             disposed = true;
-            visualizer?.Clear();
+            streams?.Clear();
         }
 
         /// <summary>
         /// Response suffixes
         /// </summary>
-        private readonly string[] stream = new [] { 
+        private readonly string[] codecKeys = new [] { 
             Resources.Vivotek100Series_VideoInformation1stStream, 
             Resources.Vivotek100Series_VideoInformation2ndStream, 
             Resources.Vivotek100Series_VideoInformation3rdStream,
@@ -167,7 +167,7 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Response suffixes
         /// </summary>
-        private readonly string[] resolution = new[] { 
+        private readonly string[] snapshotKeys = new[] { 
             Resources.Vivotek100Series_VideoResolutionFormat1stSub, 
             Resources.Vivotek100Series_VideoResolutionFormat2ndSub,
             Resources.Vivotek100Series_VideoResolutionFormat3rdSub,
@@ -179,11 +179,11 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Response suffixes
         /// </summary>
-        private readonly string[] resolutionStream = new[] { 
+        private readonly string[] rtspKeys = new[] { 
             Resources.Vivotek100Series_RtspFormat1stStream, 
             Resources.Vivotek100Series_RtspFormat2ndStream, 
             Resources.Vivotek100Series_RtspFormat3rdStream,
-            Resources.Vivotek100Series_RtspFormat4tStream,
+            Resources.Vivotek100Series_RtspFormat4thStream,
             Resources.Vivotek100Series_RtspFormat5thStream,
         };
     }

@@ -74,20 +74,20 @@ namespace CameraImageUrls
 		/// <summary>
 		/// Uses the ip camera source settings to extract the possible urls
 		/// </summary>
-		/// <param name="o">Input ip camera source data</param>
+		/// <param name="ipCameraCaptureSettings">Input ip camera source data</param>
 		/// <returns>
 		/// The image paths for the camera in source data, categorized by video format
 		/// </returns>
-		public IEnumerable<IImageCommand> GetImageUrls(IIPCameraCaptureSettings o)
+		public IEnumerable<IImageCommand> GetImageUrls(IIPCameraCaptureSettings ipCameraCaptureSettings)
 		{
-			if (null == o)
+			if (null == ipCameraCaptureSettings)
 			{
-				throw new ArgumentNullException("o");
+				throw new ArgumentNullException("ipCameraCaptureSettings");
 			}
 			this.stopRequested = false;
 
 			// setup the source settings variable
-			this.settings = o;
+			this.settings = ipCameraCaptureSettings;
 
 			// clear the previous container
 			this.imageCommands.Clear();
@@ -227,15 +227,15 @@ namespace CameraImageUrls
 			if (this.SupportsJpeg())
 			{
 				// If we have a JPEG custom camera number string, use that
-				var jpegmagic123Img = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Jpeg, this.settings.CameraNumber);
-				if (null != jpegmagic123Img)
+				var customCommand = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Jpeg, this.settings.CameraNumber);
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(jpegmagic123Img, VideoFormats.Jpeg));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Jpeg));
 				}
 				else
 				{
-					var jpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
-					foreach (var each in jpegmagic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Jpeg));
 					}
@@ -246,15 +246,15 @@ namespace CameraImageUrls
 			if (this.SupportsMjpeg())
 			{
 				// If we have a MJPEG custom camera number string, use that
-				var mjpegmagic123Img = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Mjpeg, this.settings.CameraNumber);
-				if (null != mjpegmagic123Img)
+				var customCommand = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Mjpeg, this.settings.CameraNumber);
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(mjpegmagic123Img, VideoFormats.Mjpeg));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mjpeg));
 				}
 				else
 				{
-					var mjpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
-					foreach (var each in mjpegmagic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mjpeg));
 					}
@@ -265,15 +265,15 @@ namespace CameraImageUrls
 			if (this.SupportsH264())
 			{
 				// If we have a H264 custom camera number string, use that
-				var h264magic123Img = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.H264, this.settings.CameraNumber);
-				if (null != h264magic123Img)
+				var customCommand = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.H264, this.settings.CameraNumber);
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(h264magic123Img, VideoFormats.H264));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.H264));
 				}
 				else
 				{
-					var h264magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
-					foreach (var each in h264magic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.H264));
 					}
@@ -284,16 +284,16 @@ namespace CameraImageUrls
 			if (this.SupportsMpeg4())
 			{
 				// If we have a MPEG4 custom camera number string, use that
-				var m4magic123Img = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Mpeg4, this.settings.CameraNumber);
+				var customCommand = this.settings.Model.GetCustomCameraNumberImageCommand(VideoFormats.Mpeg4, this.settings.CameraNumber);
 				// If we have a custom command, we are done
-				if (null != m4magic123Img)
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(m4magic123Img, VideoFormats.Mpeg4));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mpeg4));
 				}
 				else // if we have a default commands list, then we are done too
 				{
-					var m4magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
-					foreach (var each in m4magic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mpeg4));
 					}
@@ -317,15 +317,15 @@ namespace CameraImageUrls
 			{
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Jpeg))
 				{
-					var oImageName = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Jpeg, this.settings.CameraNumber, GetResolutionText());
-					if (null != oImageName)
+					var customCommand = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Jpeg, this.settings.CameraNumber, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(oImageName, VideoFormats.Jpeg));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Jpeg));
 					}
 					else
 					{
-						var eImageName = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
-						foreach (var each in eImageName)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.Jpeg));
 						}
@@ -338,15 +338,15 @@ namespace CameraImageUrls
 			{
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Mjpeg))
 				{
-					var oImageName = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Mjpeg, this.settings.CameraNumber, GetResolutionText());
-					if (null != oImageName)
+					var customCommand = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Mjpeg, this.settings.CameraNumber, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(oImageName, VideoFormats.Mjpeg));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mjpeg));
 					}
 					else
 					{
-						var eImageName = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
-						foreach (var each in eImageName)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mjpeg));
 						}
@@ -359,15 +359,15 @@ namespace CameraImageUrls
 			{
 				if (this.settings.Model.HasCustomCmd(VideoFormats.H264))
 				{
-					var oImageName = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.H264, this.settings.CameraNumber, GetResolutionText());
-					if (null != oImageName)
+					var customCommand = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.H264, this.settings.CameraNumber, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(oImageName, VideoFormats.H264));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.H264));
 					}
 					else
 					{
-						var eImageName = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
-						foreach (var each in eImageName)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.H264));
 						}
@@ -380,14 +380,14 @@ namespace CameraImageUrls
 			{
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Mpeg4))
 				{
-					var oImageName = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Mpeg4, this.settings.CameraNumber, GetResolutionText());
-					if (null != oImageName)
+					var customCommand = this.settings.Model.GetCustomCameraNumberAndResolutionImageUrl(VideoFormats.Mpeg4, this.settings.CameraNumber, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(oImageName, VideoFormats.Mpeg4));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mpeg4));
 						return;
 					}
-					var eImageName = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
-					foreach (var each in eImageName)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mpeg4));
 					}
@@ -444,15 +444,15 @@ namespace CameraImageUrls
 				// If we have a MJPEG custom resolution string, get it, and add it
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Mjpeg))
 				{
-					var mjpegmagic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mjpeg, GetResolutionText());
-					if (null != mjpegmagic123Image)
+					var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mjpeg, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(mjpegmagic123Image, VideoFormats.Mjpeg));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mjpeg));
 					}
 					else
 					{
-						var mjpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
-						foreach (var each in mjpegmagic123ImageUrls)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mjpeg));
 						}
@@ -466,15 +466,15 @@ namespace CameraImageUrls
 				// If we have a JPEG custom resolution string, get it, and add it
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Jpeg))
 				{
-					var jpegmagic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Jpeg, GetResolutionText());
-					if (null != jpegmagic123Image)
+					var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Jpeg, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(jpegmagic123Image, VideoFormats.Jpeg));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Jpeg));
 					}
 					else
 					{
-						var jpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
-						foreach (var each in jpegmagic123ImageUrls)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.Jpeg));
 						}
@@ -488,15 +488,15 @@ namespace CameraImageUrls
 				// If we have a H264 custom resolution string, get it, and add it
 				if (this.settings.Model.HasCustomCmd(VideoFormats.H264))
 				{
-					var h264magic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.H264, GetResolutionText());
-					if (null != h264magic123Image)
+					var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.H264, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(h264magic123Image, VideoFormats.H264));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.H264));
 					}
 					else
 					{
-						var h264magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
-						foreach (var each in h264magic123ImageUrls)
+						var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
+						foreach (var each in defaultCommands)
 						{
 							this.imageCommands.Add(new ImageCommand(each, VideoFormats.H264));
 						}
@@ -510,14 +510,14 @@ namespace CameraImageUrls
 				// If we have a MPEG4 custom resolution string, get it, and add it
 				if (this.settings.Model.HasCustomCmd(VideoFormats.Mpeg4))
 				{
-					var mpeg4magic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mpeg4, GetResolutionText());
-					if (null != mpeg4magic123Image)
+					var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mpeg4, GetResolutionText());
+					if (null != customCommand)
 					{
-						this.imageCommands.Add(new ImageCommand(mpeg4magic123Image, VideoFormats.Mpeg4));
+						this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mpeg4));
 						return;
 					}
-					var mpeg4magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
-					foreach (var each in mpeg4magic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mpeg4));
 					}
@@ -540,15 +540,15 @@ namespace CameraImageUrls
 			if (this.SupportsJpeg() && this.settings.Model.HasCustomDimensionCmd(VideoFormats.Jpeg))
 			{
 				// If we have a JPEG custom resolution string, get it, and add it
-				var jpegmagic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Jpeg, GetResolutionText());
-				if (null != jpegmagic123Image)
+				var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Jpeg, GetResolutionText());
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(jpegmagic123Image, VideoFormats.Jpeg));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Jpeg));
 				}
 				else
 				{
-					var jpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
-					foreach (var each in jpegmagic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Jpeg);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Jpeg));
 					}
@@ -559,15 +559,15 @@ namespace CameraImageUrls
 			if (this.SupportsMjpeg() && this.settings.Model.HasCustomDimensionCmd(VideoFormats.Mjpeg))
 			{
 				// If we have a MJPEG custom resolution string, get it, and add it
-				var mjpegmagic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mjpeg, GetResolutionText());
-				if (null != mjpegmagic123Image)
+				var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mjpeg, GetResolutionText());
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(mjpegmagic123Image, VideoFormats.Mjpeg));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mjpeg));
 				}
 				else
 				{
-					var mjpegmagic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
-					foreach (var each in mjpegmagic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mjpeg);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mjpeg));
 					}
@@ -579,15 +579,15 @@ namespace CameraImageUrls
 			if (this.SupportsH264() && this.settings.Model.HasCustomDimensionCmd(VideoFormats.H264))
 			{
 				// If we have a H264 custom resolution string, get it, and add it
-				var h264magic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.H264, GetResolutionText());
-				if (null != h264magic123Image)
+				var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.H264, GetResolutionText());
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(h264magic123Image, VideoFormats.H264));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.H264));
 				}
 				else
 				{
-					var h264magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
-					foreach (var each in h264magic123ImageUrls)
+					var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.H264);
+					foreach (var each in defaultCommands)
 					{
 						this.imageCommands.Add(new ImageCommand(each, VideoFormats.H264));
 					}
@@ -598,14 +598,14 @@ namespace CameraImageUrls
 			if (this.SupportsMpeg4() && this.settings.Model.HasCustomDimensionCmd(VideoFormats.Mpeg4))
 			{
 				// If we have a MPEG4 custom resolution string, get it, and add it
-				var mpeg4magic123Image = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mpeg4, GetResolutionText());
-				if (null != mpeg4magic123Image)
+				var customCommand = this.settings.Model.GetCustomResolutionImageCommand(VideoFormats.Mpeg4, GetResolutionText());
+				if (null != customCommand)
 				{
-					this.imageCommands.Add(new ImageCommand(mpeg4magic123Image, VideoFormats.Mpeg4));
+					this.imageCommands.Add(new ImageCommand(customCommand, VideoFormats.Mpeg4));
 					return;
 				}
-				var mpeg4magic123ImageUrls = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
-				foreach (var each in mpeg4magic123ImageUrls)
+				var defaultCommands = this.settings.Model.GetDefaultImageCommands(VideoFormats.Mpeg4);
+				foreach (var each in defaultCommands)
 				{
 					this.imageCommands.Add(new ImageCommand(each, VideoFormats.Mpeg4));
 				}

@@ -64,11 +64,11 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Returns true if the ImageUrl object is equal to the other.
         /// </summary>
-        /// <param name="o">An object to compare with this object.</param>
-        /// <returns>true if the current object is equal to the <paramref name="o" /> parameter; otherwise, false.</returns>
-        private bool Equals(IImageCommand o)
+        /// <param name="other">An object to compare with this object.</param>
+        /// <returns>true if the current object is equal to the <paramref name="other" /> parameter; otherwise, false.</returns>
+        private bool Equals(IImageCommand other)
         {
-            return string.Equals(Command, o.Command) && VideoFormat == o.VideoFormat;
+            return string.Equals(Command, other.Command) && VideoFormat == other.VideoFormat;
         }
 
         /// <summary>

@@ -17,7 +17,7 @@ namespace Cameras.FrameGrabber
         /// <summary>
         /// Lazily created singleton instance.
         /// </summary>
-        private static readonly Lazy<VideoSourceFactory> SingletonInstace = new Lazy<VideoSourceFactory>(() => new VideoSourceFactory());
+        private static readonly Lazy<VideoSourceFactory> SingletonInstance = new Lazy<VideoSourceFactory>(() => new VideoSourceFactory());
 
         /// <summary>
         /// Prevents a default instance of the <see cref="VideoSourceFactory"/> class from being created.
@@ -33,7 +33,7 @@ namespace Cameras.FrameGrabber
         {
             get
             {
-                return SingletonInstace.Value;
+                return SingletonInstance.Value;
             }
         }
 

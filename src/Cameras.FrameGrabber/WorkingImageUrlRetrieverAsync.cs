@@ -59,7 +59,7 @@ namespace Cameras.FrameGrabber
         {
             if (workingUrl != null)
             {
-                ImageUrlRetrievedEventArgs imageUrlRetrievedEventArgs = GetMjpegImageUrlRetrievedEventArgs(workingUrl);
+                ImageUrlRetrievedEventArgs imageUrlRetrievedEventArgs = GetImageUrlRetrievedEventArgs(workingUrl);
                 OnImageUrlReceived(imageUrlRetrievedEventArgs);
             }
             else
@@ -74,7 +74,7 @@ namespace Cameras.FrameGrabber
             return new ImageUrlRetrievalFailedEventArgs(captureFailureReason, localizedFailureDescription);
         }
 
-        private static ImageUrlRetrievedEventArgs GetMjpegImageUrlRetrievedEventArgs(IImageCommand imageCommand)
+        private static ImageUrlRetrievedEventArgs GetImageUrlRetrievedEventArgs(IImageCommand imageCommand)
         {
             return new ImageUrlRetrievedEventArgs(imageCommand);
         }

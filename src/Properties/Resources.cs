@@ -72,57 +72,33 @@ namespace Cameras.FrameGrabber.Properties
 		}
 
 		/// <summary>
-		/// Holds the message for an RTSP camera that refuses the user name or password.
+		/// The title of the log entry for a failed JPEG frame grab.
 		/// </summary>
-		internal static string icPTddrEWj()
-		{
-			return AccessDeniedMessage();
-		}
-
-		/// <summary>
-		/// Holds the message for an RTSP stream lost while the network is not available.
-		/// </summary>
-		internal static string AmatwYmqIA()
-		{
-			return NetworkFailedMessage();
-		}
-
-		/// <summary>
-		/// Holds the message for a JPEG camera lost while the network is not available.
-		/// </summary>
-		internal static string EjJDnshcQ()
-		{
-			return NetworkFailedMessage();
-		}
-
-		/// <summary>
-		/// Holds the title of the log entry for a failed JPEG frame grab.
-		/// </summary>
-		internal static string EtsjUHvder()
+		internal static string FrameGrabbingFailureTitle()
 		{
 			return "IP Camera Frame Grabbing Failure";
 		}
 
 		/// <summary>
-		/// Holds the text before the exception in that log entry.
+		/// The text before the exception in that log entry.
 		/// </summary>
-		internal static string ErgRDkoqk()
+		internal static string FrameGrabbingFailureMessage()
 		{
 			return "Failed to grab a frame: ";
 		}
 
 		/// <summary>
-		/// Holds the text before the source URL in that log entry.
+		/// The text before the source URL in that log entry.
 		/// </summary>
-		internal static string EytRfdloo()
+		internal static string FrameGrabbingFailureSource()
 		{
 			return " Source: ";
 		}
 
 		/// <summary>
-		/// Holds the name of the video source URL, for the error thrown when it is not set.
+		/// The name of the video source URL, for the error thrown when it is not set.
 		/// </summary>
-		internal static string eyeTfnUwXJ()
+		internal static string SourceParameterName()
 		{
 			return "Source";
 		}
@@ -169,7 +145,7 @@ namespace Cameras.FrameGrabber.Properties
 
 		internal static string passwordStringTag { get { return "{PASSWORD}"; } }
 
-		internal static string LightVideoSource_ServeThreadName { get { return "LightVideoSource serve thread"; } }
+		internal static string BufferedVideoSource_ServeThreadName { get { return "BufferedVideoSource serve thread"; } }
 
 		#endregion
 
@@ -201,7 +177,7 @@ namespace Cameras.FrameGrabber.Properties
 
 		internal static string Vivotek100Series_RtspFormat3rdStream { get { return "stream3_rtsp:"; } }
 
-		internal static string Vivotek100Series_RtspFormat4tStream { get { return "stream4_rtsp:"; } }
+		internal static string Vivotek100Series_RtspFormat4thStream { get { return "stream4_rtsp:"; } }
 
 		internal static string Vivotek100Series_RtspFormat5thStream { get { return "stream5_rtsp:"; } }
 

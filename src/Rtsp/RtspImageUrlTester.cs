@@ -113,10 +113,10 @@ namespace Cameras.Rtsp {
 		/// reason and human-readable description/instructions</returns>
 		private static FailureDetails GetFailureDetails(string description) {
 			if(description!=null && description.Contains("401")) {
-				return new FailureDetails(CaptureFailureReason.AccessDenied, Resources.icPTddrEWj());
+				return new FailureDetails(CaptureFailureReason.AccessDenied, Resources.AccessDeniedMessage());
 			}
 			if(!NetworkInterface.GetIsNetworkAvailable()) {
-				return new FailureDetails(CaptureFailureReason.NetworkFailed, Resources.AmatwYmqIA());
+				return new FailureDetails(CaptureFailureReason.NetworkFailed, Resources.NetworkFailedMessage());
 			}
 			return new FailureDetails(CaptureFailureReason.None, null);
 		}

@@ -27,7 +27,7 @@ namespace BrandModels
         /// <param name="brand">Brand name</param>
         /// <param name="model">Model name</param>
         /// <returns>The configurator, or null when the brand and model need none.</returns>
-        internal IWebRequestAuthenticator GetBrand(string brand, string model)
+        internal IWebRequestAuthenticator GetAuthenticator(string brand, string model)
         {
             if (brand == null || model == null || !HttpRequestConfigurator.HasAllowedValue(brand, model))
             {

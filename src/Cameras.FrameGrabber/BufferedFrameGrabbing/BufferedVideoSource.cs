@@ -182,7 +182,7 @@ namespace BufferedFrameGrabbing
             {
                 // the serveThread has the lowest priority, so the decoding thread is not disturbed.
                 Priority = ThreadPriority.Lowest,
-                Name = Resources.LightVideoSource_ServeThreadName,
+                Name = Resources.BufferedVideoSource_ServeThreadName,
                 IsBackground = true,
             }; 
         }

@@ -260,30 +260,30 @@ namespace CameraCaptureBridge
         // handlers for server events
         void ImageUrlRetriever_ImageUrlRetrieved(object sender, ImageUrlRetrievedEventArgs e)
         {
-            var setings = (IIPCameraCaptureSettings)this.settings;
+            var ipSettings = (IIPCameraCaptureSettings)this.settings;
 
-            TryCompleteWithMjpegUrl(setings);
-            TrySetResolution(setings);
+            TryCompleteWithMjpegUrl(ipSettings);
+            TrySetResolution(ipSettings);
 
 
             // IMPORTANT: only use the ImageCommand if camera is onvif compliant, else use ImageUrl
-            string imageUrl = setings.IsOnvifCamera ? e.ImageCommand : e.GetImageUrlString(setings.IPAddress, setings.HttpPort, setings.RtspPort);
+            string imageUrl = ipSettings.IsOnvifCamera ? e.ImageCommand : e.GetImageUrlString(ipSettings.IPAddress, ipSettings.HttpPort, ipSettings.RtspPort);
             // set before the video source exists, so StopCapture stops the video source from now on
             retrievalFinished = true;
             BeginDirectShowOrRtspCapture(imageUrl, e.VideoFormat);
         }
 
         // 
-        private void TryCompleteWithMjpegUrl(IIPCameraCaptureSettings setings)
+        private void TryCompleteWithMjpegUrl(IIPCameraCaptureSettings ipSettings)
         {
             if (aborted == true) return;
-            if (setings.IsOnvifCamera == true) return;
-            if (setings.Model.IsVideoServer == true && setings.Model.HasChannelCmd == true)
+            if (ipSettings.IsOnvifCamera == true) return;
+            if (ipSettings.Model.IsVideoServer == true && ipSettings.Model.HasChannelCmd == true)
             { 
                 string mjpegUrl = string.Format(CultureInfo.InvariantCulture, "http://{0}:{1}{2}", 
-                                                setings.IPAddress, 
-                                                setings.HttpPort, 
-                                                setings.Model.GetChannelCmd(setings.CameraNumber));
+                                                ipSettings.IPAddress, 
+                                                ipSettings.HttpPort, 
+                                                ipSettings.Model.GetChannelCmd(ipSettings.CameraNumber));
                 TryGetMjpegResponseDumpFrameDiscardStream(mjpegUrl);
             }
         }
@@ -304,29 +304,29 @@ namespace CameraCaptureBridge
 
         private void SetCredentialsForRequest(WebRequest request)
         {
-            var setings = (IIPCameraCaptureSettings)this.settings;
-            if (setings.IsAuthenticationRequired == false) return;
+            var ipSettings = (IIPCameraCaptureSettings)this.settings;
+            if (ipSettings.IsAuthenticationRequired == false) return;
             request.PreAuthenticate = true;
-            request.Credentials = new NetworkCredential(setings.UserName, setings.Password);
+            request.Credentials = new NetworkCredential(ipSettings.UserName, ipSettings.Password);
         }
 
 
         // 
-        private void TrySetResolution(IIPCameraCaptureSettings setings)
+        private void TrySetResolution(IIPCameraCaptureSettings ipSettings)
         {
             if (aborted == true) return;
 
             // ONVIF, else use manufacturers URL
-            if (setings.IsOnvifCamera)
+            if (ipSettings.IsOnvifCamera)
             {
-                TrySetResolutionUsingOnvif(setings);
+                TrySetResolutionUsingOnvif(ipSettings);
                 return;
             }
 
             // for cameras with an explicit set resolution url
-            if (setings.Model.HasSetResolutionUrl)
+            if (ipSettings.Model.HasSetResolutionUrl)
             {
-                if (setings.VideoResolution == null) return;
+                if (ipSettings.VideoResolution == null) return;
                 string url = GetSecuredSetResolutionUrl();
                 TryGetSetResolutionResponse(url);
             }

@@ -18,7 +18,7 @@ namespace CaptureFilters
 		/// <summary>
 		/// The instance is lazy-initialized.
 		/// </summary>
-		private static readonly Lazy<DeviceMonikerBinder> SingletonCameraSource = new Lazy<DeviceMonikerBinder>(() => new DeviceMonikerBinder());
+		private static readonly Lazy<DeviceMonikerBinder> SingletonBinder = new Lazy<DeviceMonikerBinder>(() => new DeviceMonikerBinder());
 
 		/// <summary>
 		/// Prevents a default instance of the <see cref="DeviceMonikerBinder"/> class 
@@ -36,7 +36,7 @@ namespace CaptureFilters
 		/// </returns>
 		public static DeviceMonikerBinder GetInstance()
 		{
-			return SingletonCameraSource.Value;
+			return SingletonBinder.Value;
 		}
 
 		/// <summary>
@@ -146,21 +146,21 @@ namespace CaptureFilters
 		/// <typeparam name="T">
 		/// COM object type.
 		/// </typeparam>
-		/// <param name="o">
+		/// <param name="comObject">
 		/// COM object to be released reference.
 		/// </param>
 		[EnvironmentPermission(SecurityAction.Demand, Unrestricted = true)]
-		private static void SafeRelease<T>(ref T o) where T : class
+		private static void SafeRelease<T>(ref T comObject) where T : class
 		{
-			if (o == null)
+			if (comObject == null)
 			{
 				return;
 			}
 
 			// release the reference
-			int hr = Marshal.FinalReleaseComObject(o);
+			int hr = Marshal.FinalReleaseComObject(comObject);
 			Marshal.ThrowExceptionForHR(hr);
-			o = null;
+			comObject = null;
 		}
 	}
 }

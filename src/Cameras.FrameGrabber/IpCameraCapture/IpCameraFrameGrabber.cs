@@ -249,7 +249,7 @@ namespace IpCameraCapture
 			// Check if the video source assigned properly.
 			if (string.IsNullOrEmpty(GetSourceUrl()))
 			{
-				throw new ArgumentNullException(Cameras.FrameGrabber.Properties.Resources.eyeTfnUwXJ());
+				throw new ArgumentNullException(Cameras.FrameGrabber.Properties.Resources.SourceParameterName());
 			}
 			RunWorkerThread();
 		}
@@ -359,7 +359,7 @@ namespace IpCameraCapture
 			httpWebResponse = null;
 		}
 
-		private void DisposStreams()
+		private void DisposeStreams()
 		{
 			DisposeHttpWebRequest();
 			DisposeResponseStream();
@@ -502,28 +502,28 @@ namespace IpCameraCapture
 			{
 				HandleIoException(exc);
 			}
-			catch (Exception exc2)
+			catch (Exception exc)
 			{
-				HandleException(exc2);
+				HandleException(exc);
 			}
 			finally
 			{
-				DisposStreams();
+				DisposeStreams();
 			}
 		}
 
-		private void HandleException(Exception exc2)
+		private void HandleException(Exception exc)
 		{
-			WriteErrorReport(exc2);
+			WriteErrorReport(exc);
 			// Release CPU before the next attempt.
 			Thread.Sleep(250);
 		}
 
-		private void WriteErrorReport(Exception exc2)
+		private void WriteErrorReport(Exception exc)
 		{
-			ApplicationErrorReporter.GetInstance().WriteInLog(Cameras.FrameGrabber.Properties.Resources.EtsjUHvder(),
-				Cameras.FrameGrabber.Properties.Resources.ErgRDkoqk() + exc2 +
-				Cameras.FrameGrabber.Properties.Resources.EytRfdloo() + GetSourceUrl());
+			ApplicationErrorReporter.GetInstance().WriteInLog(Cameras.FrameGrabber.Properties.Resources.FrameGrabbingFailureTitle(),
+				Cameras.FrameGrabber.Properties.Resources.FrameGrabbingFailureMessage() + exc +
+				Cameras.FrameGrabber.Properties.Resources.FrameGrabbingFailureSource() + GetSourceUrl());
 		}
 
 		private void HandleIoException(IOException exc)
@@ -541,7 +541,7 @@ namespace IpCameraCapture
 		private void NetworkFailed()
 		{
 			OnFrameGrabbingError(new FrameGrabbingErrorEventArgs(
-				CaptureFailureReason.NetworkFailed, Cameras.FrameGrabber.Properties.Resources.EjJDnshcQ()));
+				CaptureFailureReason.NetworkFailed, Cameras.FrameGrabber.Properties.Resources.NetworkFailedMessage()));
 			// Stop frame grabbing process.
 			stopSignal = true;
 			// Free resources:

@@ -185,7 +185,7 @@ namespace IpCameraCapture {
 			}
 			IsRunning = false;
 			OnFrameGrabbingError(new FrameGrabbingErrorEventArgs(
-				CaptureFailureReason.NetworkFailed, Resources.AmatwYmqIA()));
+				CaptureFailureReason.NetworkFailed, Resources.NetworkFailedMessage()));
 		}
 		/// <summary>
 		/// Process new audio sample arrived

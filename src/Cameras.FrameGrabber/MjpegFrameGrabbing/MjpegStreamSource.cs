@@ -227,9 +227,9 @@ namespace MjpegFrameGrabbing
             };
         }
 
-        private static bool IsMultipartContentType(string aString)
+        private static bool IsMultipartContentType(string contentType)
         {
-            return aString.Split('/')[0] == "multipart" || aString.Contains("boundary");
+            return contentType.Split('/')[0] == "multipart" || contentType.Contains("boundary");
         }
 
         private void OnFrameGrabbingError(CaptureFailureReason captureFailureReason, string captureFailureDescription)
@@ -239,21 +239,21 @@ namespace MjpegFrameGrabbing
             if (handler != null) handler(this, frameGrabbingErrorEventArgs);
         }
 
-        private string GetBoundary(string aString)
+        private string GetBoundary(string contentType)
         {
-            int boundaryValueIndex = GetBoundaryValueIndex(aString);
-            return aString.Substring(boundaryValueIndex).Trim(new[] {' ', '"'});
+            int boundaryValueIndex = GetBoundaryValueIndex(contentType);
+            return contentType.Substring(boundaryValueIndex).Trim(new[] {' ', '"'});
         }
 
-        private int GetBoundaryValueIndex(string aString)
+        private int GetBoundaryValueIndex(string contentType)
         {
-            int index = aString.IndexOf("boundary", 0, StringComparison.OrdinalIgnoreCase);
+            int index = contentType.IndexOf("boundary", 0, StringComparison.OrdinalIgnoreCase);
             if (index == -1)
             {
                 IsRunning = false;
                 OnFrameGrabbingError(CaptureFailureReason.ContentTypeError, Resources.ContentTypeErrorMessage());
             }
-            index = aString.IndexOf("=", index + 8, StringComparison.OrdinalIgnoreCase);
+            index = contentType.IndexOf("=", index + 8, StringComparison.OrdinalIgnoreCase);
             return index + 1;
         }
 
@@ -347,9 +347,9 @@ namespace MjpegFrameGrabbing
             bitmap.SetResolution(96f, 96f);
         }
 
-        private static byte[] GetAsciiBytes(string bString)
+        private static byte[] GetAsciiBytes(string text)
         {
-            return new ASCIIEncoding().GetBytes(bString);
+            return new ASCIIEncoding().GetBytes(text);
         }
 
         private void OnNewFrameGrabbed(Image image, double timestamp)

@@ -12,17 +12,17 @@ namespace StatefulFrameGrabbers
     internal sealed class StatefulFrameGrabberProxy : IStatefulFrameGrabber
     {
         private FrameGrabberStateBase stateContext;
-        private IFrameGrabber victim;
+        private IFrameGrabber frameGrabber;
         readonly object stateChangedLocker;
 
         [SuppressMessage("Microsoft.Security", "CA2122:DoNotIndirectlyExposeMethodsWithLinkDemands", Justification = "P/Invoke of Directshow is fast, we can give it do to its work.")]
-        public StatefulFrameGrabberProxy(IFrameGrabber victim)
+        public StatefulFrameGrabberProxy(IFrameGrabber frameGrabber)
         {
             stateChangedLocker = new object();
 
-            this.victim = victim;
+            this.frameGrabber = frameGrabber;
             
-            stateContext = new IdleState(this.victim);
+            stateContext = new IdleState(this.frameGrabber);
             
             Initialize();
         }
@@ -30,19 +30,19 @@ namespace StatefulFrameGrabbers
 
         public ICameraCaptureSettings Settings
         {
-            get { return victim.Settings; }
-            set { victim.Settings = value; }
+            get { return frameGrabber.Settings; }
+            set { frameGrabber.Settings = value; }
         }
 
         public double FrameRate
         {
-            get { return victim.FrameRate; }
+            get { return frameGrabber.FrameRate; }
         }
 
         public FrameRateLevel PreferredFrameRateLevel
         {
-            get { return victim.PreferredFrameRateLevel; }
-            set { victim.PreferredFrameRateLevel = value; }
+            get { return frameGrabber.PreferredFrameRateLevel; }
+            set { frameGrabber.PreferredFrameRateLevel = value; }
         }
 
         public FrameGrabberState State
@@ -52,7 +52,7 @@ namespace StatefulFrameGrabbers
 
         public AudioFormat AudioFormat
         {
-            get { return victim.AudioFormat; }
+            get { return frameGrabber.AudioFormat; }
         }
 
         public void StartCapture()
@@ -68,25 +68,25 @@ namespace StatefulFrameGrabbers
 
         private void Initialize()
         {
-            victim.FrameGrabbingError += victim_FrameGrabbingError;
-            victim.NewFrameGrabbed += victim_NewFrameGrabbed;
-            victim.NewAudioSampleGrabbed += victim_NewAudioSampleGrabbed;
-            victim.GrabbingStopped += victim_GrabbingStopped;
+            frameGrabber.FrameGrabbingError += frameGrabber_FrameGrabbingError;
+            frameGrabber.NewFrameGrabbed += frameGrabber_NewFrameGrabbed;
+            frameGrabber.NewAudioSampleGrabbed += frameGrabber_NewAudioSampleGrabbed;
+            frameGrabber.GrabbingStopped += frameGrabber_GrabbingStopped;
 
             stateContext.AddStateTransitionHandler(OnStateChanged);
         }
 
-        private void Finalize()
+        private void Uninitialize()
         {
-            victim.FrameGrabbingError -= victim_FrameGrabbingError;
-            victim.NewFrameGrabbed -= victim_NewFrameGrabbed;
-            victim.NewAudioSampleGrabbed -= victim_NewAudioSampleGrabbed;
-            victim.GrabbingStopped -= victim_GrabbingStopped;
+            frameGrabber.FrameGrabbingError -= frameGrabber_FrameGrabbingError;
+            frameGrabber.NewFrameGrabbed -= frameGrabber_NewFrameGrabbed;
+            frameGrabber.NewAudioSampleGrabbed -= frameGrabber_NewAudioSampleGrabbed;
+            frameGrabber.GrabbingStopped -= frameGrabber_GrabbingStopped;
             
             stateContext.RemoveStateTransitionHandler(OnStateChanged);
         }
 
-        private void OnStateChanged(object sender, StateChangedEventArgs2 e)
+        private void OnStateChanged(object sender, StateTransitionEventArgs e)
         {
             FrameGrabberState oldState = stateContext.GetState();
 
@@ -102,25 +102,25 @@ namespace StatefulFrameGrabbers
             this.OnStateChanged(new StateChangedEventArgs(stateContext.GetState()));
         }
 
-        private void victim_GrabbingStopped(object sender, EventArgs e)
+        private void frameGrabber_GrabbingStopped(object sender, EventArgs e)
         {
             stateContext.HandleGrabbingStopped();
             OnGrabbingStopped(e);
         }
 
-        private void victim_NewFrameGrabbed(object sender, NewFrameGrabbedEventArgs e)
+        private void frameGrabber_NewFrameGrabbed(object sender, NewFrameGrabbedEventArgs e)
         {
             if (stateContext.IsFrameGrabbingEnabled())
                 OnNewFrameGrabbed(e);
         }
 
-        private void victim_NewAudioSampleGrabbed(object sender, NewAudioSampleGrabbedEventArgs e)
+        private void frameGrabber_NewAudioSampleGrabbed(object sender, NewAudioSampleGrabbedEventArgs e)
         {
             if (stateContext.IsAudioSampleGrabbingEnabled())
                 OnNewAudioSampleGrabbed(e);
         }
 
-        private void victim_FrameGrabbingError(object sender, FrameGrabbingErrorEventArgs e)
+        private void frameGrabber_FrameGrabbingError(object sender, FrameGrabbingErrorEventArgs e)
         {
             stateContext.HandleFrameGrabbingError();
             OnFrameGrabbingError(e);
@@ -161,12 +161,12 @@ namespace StatefulFrameGrabbers
             }
             this.disposed = true;
 
-            // If disposing equals true, detach from and dispose victim.
-            if (victim != null)
+            // If disposing equals true, detach from and dispose the frame grabber.
+            if (frameGrabber != null)
             {
-                Finalize();
-                victim.Dispose();
-                victim = null;
+                Uninitialize();
+                frameGrabber.Dispose();
+                frameGrabber = null;
             }
         }
 

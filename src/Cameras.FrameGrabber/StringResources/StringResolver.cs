@@ -22,7 +22,7 @@ namespace StringResources
 		/// </summary>
 		/// <param name="id">The string's number.</param>
 		/// <returns>The string.</returns>
-		public static string tUtdTijHHP(int id)
+		public static string GetString(int id)
 		{
 			return Strings[id];
 		}

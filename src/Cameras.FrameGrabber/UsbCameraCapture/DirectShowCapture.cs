@@ -120,7 +120,7 @@ namespace UsbCameraCapture
         private void AddCaptureFilter()
         {
             this.captureFilter = this.CreateCaptureFilter();
-            var theResult = ((IGraphBuilder)this.filterGraph).AddFilter(this.captureFilter, StringResolver.tUtdTijHHP(4424));
+            var theResult = ((IGraphBuilder)this.filterGraph).AddFilter(this.captureFilter, StringResolver.GetString(4424));
             DsError.ThrowExceptionForHR(theResult);
         }
 
@@ -134,7 +134,7 @@ namespace UsbCameraCapture
             this.CreateSampleGrabber();
             this.ConfigureSampleGrabber();
 
-            var theResult = ((IGraphBuilder)this.filterGraph).AddFilter((IBaseFilter)this.sampleGrabber, StringResolver.tUtdTijHHP(4466));
+            var theResult = ((IGraphBuilder)this.filterGraph).AddFilter((IBaseFilter)this.sampleGrabber, StringResolver.GetString(4466));
             DsError.ThrowExceptionForHR(theResult);
         }
 
@@ -267,7 +267,7 @@ namespace UsbCameraCapture
                 DsError.ThrowExceptionForHR(streamConfig.GetFormat(out mediaType));
                 if (mediaType.formatPtr == IntPtr.Zero)
                 {
-                    throw new CameraException(StringResolver.tUtdTijHHP(4498));
+                    throw new CameraException(StringResolver.GetString(4498));
                 }
 
                 var videoInfo = new VideoInfoHeader();

@@ -16,7 +16,7 @@ namespace UsbCameraCapture
             capture.NewFrameGrabbed += OnCaptureNewFrameGrabbed;
         }
 
-        private void OnCaptureNewFrameGrabbed(object o, NewFrameGrabbedEventArgs e)
+        private void OnCaptureNewFrameGrabbed(object sender, NewFrameGrabbedEventArgs e)
         {
             OnNewFrameGrabbed(e);
         }

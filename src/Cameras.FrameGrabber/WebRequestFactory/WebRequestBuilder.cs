@@ -11,14 +11,14 @@ namespace WebRequestFactory
     {
         internal static HttpWebRequest CreateConfiguredRequest(string imagepath, string brandname, string modelname, string username, string password, string hostname)
         {
-            IWebRequestAuthenticator brand = BrandModelRepository.GetInstance().GetBrand(brandname, modelname); 
+            IWebRequestAuthenticator authenticator = BrandModelRepository.GetInstance().GetAuthenticator(brandname, modelname); 
 
-            if (brand != null)
+            if (authenticator != null)
             {
-                brand.UserName = username;
-                brand.Password = password;
-                brand.DomainName = hostname;
-                return brand.AuthenticateRequest((HttpWebRequest)WebRequest.Create(imagepath));
+                authenticator.UserName = username;
+                authenticator.Password = password;
+                authenticator.DomainName = hostname;
+                return authenticator.AuthenticateRequest((HttpWebRequest)WebRequest.Create(imagepath));
             }
 
             // No brand found, return a simple request without any authentication parameter.

@@ -11,7 +11,7 @@ namespace FrameGrabberStateCore
     internal abstract class FrameGrabberStateBase : IFrameGrabberMethods
     {
         private readonly object stateTransitionLocker;
-        private EventHandler<StateChangedEventArgs2> stateTransition;
+        private EventHandler<StateTransitionEventArgs> stateTransition;
         
         protected IFrameGrabber frameGrabber;
 
@@ -59,7 +59,7 @@ namespace FrameGrabberStateCore
             return string.Format(CultureInfo.CurrentCulture, "{0} not available in {1}.", new StackTrace().GetFrame(1).GetMethod().Name, GetType());
         }
 
-        public void AddStateTransitionHandler(EventHandler<StateChangedEventArgs2> handler)
+        public void AddStateTransitionHandler(EventHandler<StateTransitionEventArgs> handler)
         {
             lock (stateTransitionLocker)
             {
@@ -67,7 +67,7 @@ namespace FrameGrabberStateCore
             }
         }
 
-        public void RemoveStateTransitionHandler(EventHandler<StateChangedEventArgs2> handler)
+        public void RemoveStateTransitionHandler(EventHandler<StateTransitionEventArgs> handler)
         {
             lock (stateTransitionLocker)
             {
@@ -75,7 +75,7 @@ namespace FrameGrabberStateCore
             }
         }
 
-        protected virtual void RaiseStateTransition(StateChangedEventArgs2 e)
+        protected virtual void RaiseStateTransition(StateTransitionEventArgs e)
         {
             lock (stateTransitionLocker)
             {

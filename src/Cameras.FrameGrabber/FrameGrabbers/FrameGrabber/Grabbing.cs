@@ -21,13 +21,13 @@ namespace GrabbingStates
 
         public override void StopCapture()
         {
-            RaiseStateTransition(new StateChangedEventArgs2(new StoppingState(frameGrabber)));
+            RaiseStateTransition(new StateTransitionEventArgs(new StoppingState(frameGrabber)));
             frameGrabber.StopCapture();
         }
 
         public override void HandleFrameGrabbingError()
         { 
-            RaiseStateTransition(new StateChangedEventArgs2(new GrabbingErrorState(frameGrabber)));
+            RaiseStateTransition(new StateTransitionEventArgs(new GrabbingErrorState(frameGrabber)));
         }
 
         public override bool IsFrameGrabbingEnabled()

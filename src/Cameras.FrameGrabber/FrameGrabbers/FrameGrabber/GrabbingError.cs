@@ -23,9 +23,9 @@ namespace GrabbingErrorStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        public GrabbingErrorState(IFrameGrabber o)
+        public GrabbingErrorState(IFrameGrabber frameGrabber)
         {
-            frameGrabber = o;
+            this.frameGrabber = frameGrabber;
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -50,7 +50,7 @@ namespace GrabbingErrorStates
         public override void StartCapture()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StartingState(frameGrabber)));
+                new StateTransitionEventArgs(new StartingState(frameGrabber)));
             frameGrabber.StartCapture();
         }
     }

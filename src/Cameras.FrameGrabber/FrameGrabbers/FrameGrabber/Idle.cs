@@ -23,9 +23,9 @@ namespace IdleStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        public IdleState(IFrameGrabber o)
+        public IdleState(IFrameGrabber frameGrabber)
         {
-            frameGrabber = o;
+            this.frameGrabber = frameGrabber;
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -50,7 +50,7 @@ namespace IdleStates
         public override void StartCapture()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StartingState(frameGrabber)));
+                new StateTransitionEventArgs(new StartingState(frameGrabber)));
             frameGrabber.StartCapture();
         }
     }

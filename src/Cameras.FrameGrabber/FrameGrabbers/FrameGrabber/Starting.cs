@@ -26,9 +26,9 @@ namespace StartingStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        public StartingState(IFrameGrabber o)
+        public StartingState(IFrameGrabber frameGrabber)
         {
-            frameGrabber = o;
+            this.frameGrabber = frameGrabber;
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -53,7 +53,7 @@ namespace StartingStates
         public override void StopCapture()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StoppingState(frameGrabber)));
+                new StateTransitionEventArgs(new StoppingState(frameGrabber)));
             frameGrabber.StopCapture();
         }
 
@@ -67,7 +67,7 @@ namespace StartingStates
         public override void HandleFrameGrabbingError()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new GrabbingErrorState(frameGrabber)));
+                new StateTransitionEventArgs(new GrabbingErrorState(frameGrabber)));
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -80,7 +80,7 @@ namespace StartingStates
         public override bool IsFrameGrabbingEnabled()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new GrabbingState(frameGrabber)));
+                new StateTransitionEventArgs(new GrabbingState(frameGrabber)));
 
             return true;
         }
@@ -95,7 +95,7 @@ namespace StartingStates
         public override bool IsAudioSampleGrabbingEnabled()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new GrabbingState(frameGrabber)));
+                new StateTransitionEventArgs(new GrabbingState(frameGrabber)));
 
             return true;
         }
@@ -110,7 +110,7 @@ namespace StartingStates
         public override void HandleGrabbingStopped()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StoppedState(frameGrabber)));
+                new StateTransitionEventArgs(new StoppedState(frameGrabber)));
         }
     }
 }

@@ -12,9 +12,7 @@ namespace StateChangeEvents
     // /<summary>
     //  State change event arguments
     // </summary>
-    internal sealed class
-        StateChangedEventArgs2 :
-            EventArgs
+    internal sealed class StateTransitionEventArgs : EventArgs
     {
         private readonly FrameGrabberStateBase state;
 
@@ -25,22 +23,21 @@ namespace StateChangeEvents
         ///<summary>
         // frame grabber state
         ///</summary>
-        public FrameGrabberStateBase
-            State()
+        public FrameGrabberStateBase State()
         {
             return state;
         }
 
         ///////////////////////////////////////////////////////////////////////
         //
-        // -constructor- StateChangedEventArgs2
+        // -constructor- StateTransitionEventArgs
         //
         // /<summary>
         //  constructor
         // </summary>
-        public StateChangedEventArgs2(FrameGrabberStateBase o)
+        public StateTransitionEventArgs(FrameGrabberStateBase state)
         {
-            state = o;
+            this.state = state;
         }
     }
 }

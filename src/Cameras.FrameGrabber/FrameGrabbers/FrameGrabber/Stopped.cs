@@ -23,9 +23,9 @@ namespace StoppedStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        public StoppedState(IFrameGrabber o)
+        public StoppedState(IFrameGrabber frameGrabber)
         {
-            frameGrabber = o;
+            this.frameGrabber = frameGrabber;
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -50,7 +50,7 @@ namespace StoppedStates
         public override void StartCapture()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StartingState(frameGrabber)));
+                new StateTransitionEventArgs(new StartingState(frameGrabber)));
             frameGrabber.StartCapture();
         }
 

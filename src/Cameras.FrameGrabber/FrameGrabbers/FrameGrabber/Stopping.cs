@@ -23,9 +23,9 @@ namespace StoppingStates
         ///<sumary>
         // Class constructor
         ///</sumary>
-        public StoppingState(IFrameGrabber o)
+        public StoppingState(IFrameGrabber frameGrabber)
         {
-            frameGrabber = o;
+            this.frameGrabber = frameGrabber;
         }
 
         ///////////////////////////////////////////////////////////////////////
@@ -50,7 +50,7 @@ namespace StoppingStates
         public override void HandleGrabbingStopped()
         {
             RaiseStateTransition(
-                new StateChangedEventArgs2(new StoppedState(frameGrabber)));
+                new StateTransitionEventArgs(new StoppedState(frameGrabber)));
         }
 
         ///////////////////////////////////////////////////////////////////////
