@@ -5,7 +5,7 @@ using Xunit;
 namespace Cameras.FrameGrabber.Tests
 {
 	/// <summary>
-	/// Job 8: CompositeImageUrlSource over the models of a brand, through DefaultRetrieverFactory's sources.
+	/// CompositeImageUrlSource over the models of a brand, through DefaultRetrieverFactory's sources.
 	/// </summary>
 	public class CompositeImageUrlSourceTests
 	{

@@ -6,7 +6,7 @@ using Xunit;
 namespace Cameras.FrameGrabber.Tests
 {
 	/// <summary>
-	/// Job 7: the URL sources ImageUrlSourceFactory gives for a model of the shipped model file, and their URLs in order.
+	/// The URL sources ImageUrlSourceFactory gives for a model of the shipped model file, and their URLs in order.
 	/// </summary>
 	public class ImageUrlSourceTests
 	{

@@ -4,7 +4,7 @@ using Xunit;
 namespace Cameras.FrameGrabber.Tests
 {
 	/// <summary>
-	/// Job 4: an ONVIF camera, its resolution set over ONVIF and the stream URI it reports played.
+	/// An ONVIF camera, its resolution set over ONVIF and the stream URI it reports played.
 	/// </summary>
 	public class OnvifTests
 	{

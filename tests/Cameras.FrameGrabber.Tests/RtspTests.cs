@@ -7,7 +7,7 @@ using Xunit;
 namespace Cameras.FrameGrabber.Tests
 {
 	/// <summary>
-	/// Job 3: an RTSP camera (model Generic/RtspCamera, H264 URL /live) found by RtspImageUrlTester and played
+	/// An RTSP camera (model Generic/RtspCamera, H264 URL /live) found by RtspImageUrlTester and played
 	/// by RtspVideoSource through the Grabber replacement, against stubs/rtsp-camera.py.
 	/// </summary>
 	public sealed class RtspTests : IClassFixture<RtspTests.Server>

@@ -7,7 +7,7 @@ using Cam = StandInCamera.StandInCamera;
 namespace Cameras.FrameGrabber.Tests
 {
 	/// <summary>
-	/// Job 14: WebRequestProcessorHelper's requests, configured for the brand, and the camera's response.
+	/// WebRequestProcessorHelper's requests, configured for the brand, and the camera's response.
 	/// </summary>
 	public class WebRequestTests
 	{
